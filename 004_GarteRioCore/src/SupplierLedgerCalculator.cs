@@ -1,0 +1,13 @@
+namespace GarteRio.Core;
+
+public static class SupplierLedgerCalculator
+{
+    /// <summary>Positive = business owes the supplier.</summary>
+    public static decimal Balance(IEnumerable<SupplierLedgerEntry> entries)
+    {
+        var live = entries.Where(e => !e.IsDeleted).ToList();
+        // Credit minus debit, the mirror of the customer ledger, so purchases raise the amount
+        // owed.
+        return live.Select(e => e.Credit).ToList().Sum() - live.Select(e => e.Debit).ToList().Sum();
+    }
+}

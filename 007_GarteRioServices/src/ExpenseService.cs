@@ -1,0 +1,62 @@
+using GarteRio.Core;
+using GarteRio.Data;
+
+namespace GarteRio.Services;
+
+public class ExpenseService
+{
+    /// <summary>
+    /// Fixed list of expense category names; grouping in ByCategory uses whatever string is stored
+    /// on each expense.
+    /// </summary>
+    public static readonly string[] Categories = new[]
+    {
+        "Rent", "Salary", "Fuel / Transport", "Courier / Delivery", "Utilities",
+        "Telephone / Internet", "Purchases (non-stock)", "Repairs & Maintenance",
+        "Marketing", "Government Fees", "Bank Charges", "Other",
+    };
+
+    private readonly GarteRioContext _ctx;
+    private readonly string _deviceId;
+
+    public ExpenseService(GarteRioContext ctx, string deviceId = "local") { _ctx = ctx; _deviceId = deviceId; }
+
+    public Expense Add(Expense e)
+    {
+        if (string.IsNullOrWhiteSpace(e.Number)) e.Number = NextNumber();
+        e.Touch(_deviceId);
+        _ctx.Expenses.Add(e);
+        _ctx.SaveChanges();
+        return e;
+    }
+
+    public void Delete(Guid id)
+    {
+        var e = _ctx.Expenses.FirstOrDefault(x => x.Id == id);
+        if (e != null) { _ctx.Expenses.Remove(e); _ctx.SaveChanges(); }
+    }
+
+    /// <summary>
+    /// Bounds are compared with full timestamps, so a "to" at midnight excludes later times that
+    /// day.
+    /// </summary>
+    public List<Expense> Between(DateTime from, DateTime to) =>
+        _ctx.Expenses.Where(e => e.ExpenseDate >= from && e.ExpenseDate <= to).OrderByDescending(e => e.ExpenseDate).ToList();
+
+    public List<Expense> Recent(int take = 100) =>
+        _ctx.Expenses.OrderByDescending(e => e.ExpenseDate).Take(take).ToList();
+
+    public decimal Total(DateTime from, DateTime to) => Between(from, to).Select(e => e.Total).Sum();
+
+    public List<(string Category, decimal Total)> ByCategory(DateTime from, DateTime to) =>
+        Between(from, to).GroupBy(e => e.Category)
+            .Select(g => (g.Key, g.Sum(e => e.Total)))
+            .OrderByDescending(x => x.Item2).ToList();
+
+    private string NextNumber()
+    {
+        // Numbers come from the row count plus one, e.g. 41 expenses give EXP-00042.
+        var n = _ctx.Expenses.Count() + 1;
+        return $"EXP-{n:D5}";
+    }
+}

@@ -1,0 +1,17 @@
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using GarteRio.Core;
+using GarteRio.Data;
+using GarteRio.Sync;
+
+namespace GarteRio.Services;
+
+public class PurchaseReturnInput
+{
+    public Product Product { get; init; } = null!;
+    /// <summary>
+    /// Quantity starts at one so a newly added line is usable without editing.
+    /// </summary>
+    public decimal Quantity { get; set; } = 1m;
+    public decimal UnitCost { get; set; }
+}
