@@ -61,6 +61,8 @@ public static class SchemaManager
         // this app is never created retroactively. Same failure mode as a
         // missing column, and just as fatal to the first query that touches it.
         CreateExpensesTableIfMissing(ctx);
+        AddColumnIfMissing(ctx, "Expenses", "IsDeleted", "INTEGER NOT NULL DEFAULT 0");
+        AddColumnIfMissing(ctx, "Expenses", "SyncState", "INTEGER NOT NULL DEFAULT 0");
     }
 
     static void CreateExpensesTableIfMissing(GarteRioContext ctx)

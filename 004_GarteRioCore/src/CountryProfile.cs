@@ -25,19 +25,6 @@ public enum CountryCode
 }
 
 /// <summary>
-/// The tax regime a country's rules run under — kept separate from <see cref="CountryCode"/> since several
-/// countries share one regime.
-/// </summary>
-public enum TaxRegime
-{
-    /// <summary>GCC VAT — one rate, inclusive-or-exclusive pricing, TRN/VAT-number based.</summary>
-    GccVat,
-    PakistanSalesTax,
-    IndiaGst,
-    BangladeshVat,
-}
-
-/// <summary>
 /// Display/runtime language. <see cref="En"/> is the default.
 /// </summary>
 public enum Language

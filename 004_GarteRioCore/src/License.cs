@@ -1,7 +1,5 @@
 namespace GarteRio.Core;
 
-public enum LicenseTier { Free, Pro, ProPlus }
-
 public class License : SyncEntity
 {
     public string LicenseKey { get; set; } = "";

@@ -1,7 +1,5 @@
 namespace GarteRio.Core;
 
-public enum SyncDecision { InsertNew, ApplyUpdate, Skip }
-
 /// <summary>
 /// Last-write-wins conflict rule: the side with the newer UpdatedUtc wins.
 /// </summary>

@@ -103,14 +103,15 @@ public partial class ChequeRegisterView : UserControl
         if (!Enum.TryParse(tag, out ChequeStatus target)) return;
         try
         {
+            // LedgerPosted is read before ChangeStatus, which clears it when a bounce reverses the
+            // posting.
+            var wasPosted = c.LedgerPosted;
             _cheques.ChangeStatus(c, target);
             // Reloading the grid drops the selection, so the buttons are reset explicitly rather
             // than waiting for a selection event.
             LoadGrid(); UpdateActions(null);
             Status.Foreground = Brushes.Green;
-            // This reads LedgerPosted after ChangeStatus has run, so the message reflects the
-            // cheque's state after the bounce.
-            var extra = target == ChequeStatus.Cleared ? " — ledger updated" : (target == ChequeStatus.Bounced && c.LedgerPosted ? " — ledger reversed" : "");
+            var extra = target == ChequeStatus.Cleared ? " — ledger updated" : (target == ChequeStatus.Bounced && wasPosted ? " — ledger reversed" : "");
             Status.Text = $"✓ {c.ChequeNumber} → {target}{extra}";
         }
         catch (Exception ex) { Fail(ex.Message); }

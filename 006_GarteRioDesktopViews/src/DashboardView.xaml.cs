@@ -50,7 +50,7 @@ public partial class DashboardView : UserControl
         var ent = App.License;
         // Order matters. Grace is tested before CanWrite, and the trial banner only shows when the
         // licence is neither in grace nor read-only.
-        if (ent.State == GarteRio.Licensing.LicenseService.LicenseState.Grace)
+        if (ent.State == GarteRio.Licensing.LicenseService.LicenseState.GracePeriod)
         {
             LicBanner.Visibility = Visibility.Visible;
             LicBanner.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF, 0xF4, 0xE5));

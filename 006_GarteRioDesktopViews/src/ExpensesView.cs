@@ -52,7 +52,7 @@ namespace GarteRio.Desktop.Views
 
             // Indexes follow the ComboBox item order in the XAML; reordering those items changes
             // which method is stored. Any unmatched index falls back to Cash.
-            var method = FMethod.SelectedIndex switch { 1 => PaymentMethod.Card, 2 => PaymentMethod.Transfer, 3 => PaymentMethod.Other, _ => PaymentMethod.Cash };
+            var method = FMethod.SelectedIndex switch { 1 => PaymentMethod.Card, 2 => PaymentMethod.BankTransfer, 3 => PaymentMethod.Other, _ => PaymentMethod.Cash };
 
             try
             {

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
                 new SubPage("Sales Invoice", () => new TransactionsView(uc => ContentHost.Content = uc)),
                 new SubPage("New Sale", () => new POSView()),
                 new SubPage("Receive Payment", () => new ReceivePaymentView()),
-                new SubPage("Quotation", () => new SalesDocumentView(DocumentType.Quotation)),
+                new SubPage("Quotation", () => new SalesDocumentView(DocumentType.Quote)),
                 new SubPage("Sales Order", () => new SalesDocumentView(DocumentType.SalesOrder)),
                 new SubPage("Delivery Note", () => new SalesDocumentView(DocumentType.DeliveryNote)),
                 new SubPage("Sales Return", () => new SalesReturnView()),
@@ -296,10 +296,10 @@ public partial class MainWindow : Window
     private void BuildLanguageBox()
     {
         LangBox.Items.Clear();
-        LangBox.Items.Add(new ComboBoxItem { Content = "English", Tag = GarteRio.Core.Language.English });
-        LangBox.Items.Add(new ComboBoxItem { Content = "العربية", Tag = GarteRio.Core.Language.Arabic });
-        LangBox.Items.Add(new ComboBoxItem { Content = "اردو", Tag = GarteRio.Core.Language.Urdu });
-        LangBox.Items.Add(new ComboBoxItem { Content = "বাংলা", Tag = GarteRio.Core.Language.Bengali });
+        LangBox.Items.Add(new ComboBoxItem { Content = "English", Tag = GarteRio.Core.Language.En });
+        LangBox.Items.Add(new ComboBoxItem { Content = "العربية", Tag = GarteRio.Core.Language.Ar });
+        LangBox.Items.Add(new ComboBoxItem { Content = "اردو", Tag = GarteRio.Core.Language.Ur });
+        LangBox.Items.Add(new ComboBoxItem { Content = "বাংলা", Tag = GarteRio.Core.Language.Bn });
         // If no item's Tag matches Loc.Current, no item is selected and the box shows empty.
         foreach (ComboBoxItem item in LangBox.Items)
             if ((GarteRio.Core.Language)item.Tag == Loc.Current) LangBox.SelectedItem = item;

@@ -238,9 +238,9 @@ public partial class POSView : UserControl
                 var last = _sales.LastPriceFor(cust.Id, p.Id);
                 if (last is { } lp)
                 {
-                    line.PriceOverride = lp.Price;
+                    line.PriceOverride = lp.UnitPrice;
                     Status.Foreground = System.Windows.Media.Brushes.DarkViolet;
-                    Status.Text = $"{p.Name}: last price to {cust.Name} was {_cur.Format(lp.Price)} on {lp.Date:dd MMM yyyy} — applied.";
+                    Status.Text = $"{p.Name}: last price to {cust.Name} was {_cur.Format(lp.UnitPrice)} on {lp.InvoiceDate:dd MMM yyyy} — applied.";
                 }
             }
 
@@ -373,19 +373,19 @@ public partial class POSView : UserControl
         var method = (CmbMethod.SelectedIndex switch
         {
             0 => PaymentMethod.Cash,
-            1 => PaymentMethod.Bank,
+            1 => PaymentMethod.BankTransfer,
             2 => PaymentMethod.Cheque,
-            _ => PaymentMethod.AccountCredit,
+            _ => PaymentMethod.Credit,
         });
         var customer = (CmbCustomer.SelectedItem as ComboBoxItem)?.Tag as GarteRio.Core.Customer;
         decimal.TryParse(TxtPaid.Text, out var paid);
         // Whatever was typed in Paid is ignored for a credit sale or the "On credit" method; the
         // whole amount is left owing.
-        if (Credit || method == PaymentMethod.AccountCredit) paid = 0m;   // strict terms: a credit sale is unpaid
+        if (Credit || method == PaymentMethod.Credit) paid = 0m;   // strict terms: a credit sale is unpaid
 
         // This check runs before the licence check, so a missing customer is reported even when
         // writing is blocked.
-        if (customer == null && (Credit || method == PaymentMethod.AccountCredit))
+        if (customer == null && (Credit || method == PaymentMethod.Credit))
         {
             Fail("A credit sale needs a named customer — who owes you?");
             return;
@@ -415,10 +415,8 @@ public partial class POSView : UserControl
             var disc = CurrentBillDiscount(gross);
 
             var inv = _sales.PostSale(_cart, customer, paid, method, _s.PricesIncludeTax, _s.CurrencyDecimals,
-                taxable: true, termsDays: finalDays, date: date,
-                serviceDescription: null,
-                serialNumber: null,
-                amountOnlyNet: amountOnly ? onlyAmount : null,
+                termDays: finalDays, invoiceDate: date,
+                amountOnlyTotal: amountOnly ? onlyAmount : null,
                 amountOnlyTaxRate: amountOnly ? _s.TaxRate : 0m,   // apply the company rate, not zero
                 billDiscount: disc);
 

@@ -93,14 +93,14 @@ public partial class PurchaseEntryView : UserControl
         // Index order must match the Cash, Card, Bank transfer, On account items in the XAML; any
         // other index falls back to on account.
         var method = CmbMethod.SelectedIndex switch
-        { 0 => PaymentMethod.Cash, 1 => PaymentMethod.Card, 2 => PaymentMethod.BankTransfer, _ => PaymentMethod.OnAccount };
+        { 0 => PaymentMethod.Cash, 1 => PaymentMethod.Card, 2 => PaymentMethod.BankTransfer, _ => PaymentMethod.Credit };
         var supplier = (CmbSupplier.SelectedItem as ComboBoxItem)?.Tag as Supplier;
         // Text that does not parse leaves paid at zero and the post goes ahead.
         decimal.TryParse(TxtPaid.Text, out var paid);
         // On account always records nothing paid, whatever the Paid box shows.
-        if (method == PaymentMethod.OnAccount) paid = 0m;
+        if (method == PaymentMethod.Credit) paid = 0m;
         // Credit needs a supplier account to carry the balance.
-        if (supplier == null && method == PaymentMethod.OnAccount) { Fail("Credit purchase needs a named supplier."); return; }
+        if (supplier == null && method == PaymentMethod.Credit) { Fail("Credit purchase needs a named supplier."); return; }
         try
         {
             var doc = _purchase.PostEntry(supplier, _cart, paid, method, _s.PricesIncludeTax,

@@ -120,7 +120,7 @@ public partial class PurchaseOrderView : UserControl
     {
         // Only a pending order can be converted, which keeps one order from being received twice.
         if (DocGrid.SelectedItem is not PurchaseDocument order) { Fail("Select a purchase order to convert."); return; }
-        if (order.Status != SalesDocStatus.Pending) { Fail($"Order is {order.Status}."); return; }
+        if (order.Status != SalesDocStatus.Open) { Fail($"Order is {order.Status}."); return; }
         try
         {
             // Convert receives goods and leaves the amount on the supplier account.
@@ -128,7 +128,7 @@ public partial class PurchaseOrderView : UserControl
                 ? _suppliers.All(false).FirstOrDefault(s => s.Id == order.SupplierId) : null;
             // Nothing is paid on conversion: paid is zero and the method is on account, leaving
             // the full total owed to the supplier.
-            var doc = _purchase.ConvertOrderToEntry(order, supplier, 0m, PaymentMethod.OnAccount, _s.CurrencyDecimals);
+            var doc = _purchase.ConvertOrderToEntry(order, supplier, 0m, PaymentMethod.Credit, _s.CurrencyDecimals);
             LoadOrders();
             Status.Foreground = System.Windows.Media.Brushes.Green;
             Status.Text = $"✓ Converted to entry {doc.Number}. Stock received; balance on supplier account.";

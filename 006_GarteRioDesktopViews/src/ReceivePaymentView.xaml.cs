@@ -88,7 +88,7 @@ namespace GarteRio.Desktop.Views
                              $"{_cur.Format(_lastPayment.Amount)} is attached. Remaining balance: {_cur.Format(_lastBalanceAfter)}.";
             try
             {
-                var msg = Printing.ReceiptShare.ShareToWhatsApp(doc, fileBase: "Payment_" + _lastPayment.Number,
+                var msg = Printing.ReceiptShare.ShareToWhatsApp(doc, baseName: "Payment_" + _lastPayment.Number,
                     phone: c.Phone, caption: caption);
                 Status.Foreground = Brushes.Green;
                 Status.Text = msg;

@@ -338,7 +338,7 @@ public partial class ReportsView : UserControl
                 };
                 // Category lines are placed between the Expenses total and Net profit, so they
                 // read as a breakdown of Expenses.
-                rows.AddRange(r.ExpenseByCategory.Select(x => (object)new { Line = "   • " + x.Name, Amount = Fmt(x.Amount) }));
+                rows.AddRange(r.ExpenseByCategory.Select(x => (object)new { Line = "   • " + x.Category, Amount = Fmt(x.Amount) }));
                 rows.Add(new { Line = "Net profit", Amount = Fmt(r.NetProfit) });
                 _currentRows = rows;
                 summary = $"Gross {Fmt(r.GrossProfit)}    Net profit {Fmt(r.NetProfit)}";

@@ -146,7 +146,7 @@ public partial class SalesDocumentView : UserControl
     /// <summary>
     /// Label has no Invoice case; this adds one for the convert buttons and messages.
     /// </summary>
-    private static string Label2(DocumentType t) => t == DocumentType.Invoice ? "Invoice" : Label(t);
+    private static string Label2(DocumentType t) => t == DocumentType.SalesInvoice ? "Invoice" : Label(t);
 
     private void DoConvert(SalesDocument doc, DocumentType target)
     {
@@ -157,7 +157,7 @@ public partial class SalesDocumentView : UserControl
             var customer = doc.CustomerId.HasValue
                 ? _customers.All(activeOnly: false).FirstOrDefault(c => c.Id == doc.CustomerId) : null;
             // Paid in full by cash when converting to an invoice.
-            decimal paid = target == DocumentType.Invoice ? doc.GrandTotal : 0;
+            decimal paid = target == DocumentType.SalesInvoice ? doc.GrandTotal : 0;
             var result = _docs.Convert(doc, target, customer, paid, PaymentMethod.Cash, _s.CurrencyDecimals);
 
             LoadDocs();

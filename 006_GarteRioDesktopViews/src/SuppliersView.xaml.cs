@@ -33,7 +33,7 @@ namespace GarteRio.Desktop.Views
         private void LoadGrid(string? filter = null)
         {
             // Inactive suppliers never appear, with or without a search.
-            List<Supplier> all = _svc.All(includeInactive: false);
+            List<Supplier> all = _svc.All(activeOnly: true);
 
             if (!string.IsNullOrWhiteSpace(filter))
             {

@@ -61,7 +61,7 @@ public class ChequeService
         // A received cheque credits the customer (reducing what they owe); an issued cheque debits
         // the supplier. Reversal swaps the sides, so a 500 cheque posts Credit 500 and, reversed,
         // Debit 500.
-        if (cheque.Direction == ChequeDirection.Received)
+        if (cheque.Direction == ChequeDirection.Receivable)
         {
             _ctx.CustomerLedger.Add(new CustomerLedgerEntry
             {

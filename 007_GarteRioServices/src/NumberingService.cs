@@ -10,16 +10,16 @@ public class NumberingService
 {
     private static readonly Dictionary<DocumentType, string> Prefix = new()
     {
-        [DocumentType.Quotation] = "QT",
+        [DocumentType.Quote] = "QT",
         [DocumentType.SalesOrder] = "SO",
-        [DocumentType.SalesDelivery] = "DN",
+        [DocumentType.DeliveryNote] = "DN",
         [DocumentType.SalesInvoice] = "INV",
         [DocumentType.SalesReturn] = "SR",
         [DocumentType.PurchaseOrder] = "PO",
-        [DocumentType.Pickup] = "PE",
+        [DocumentType.PurchaseEntry] = "PE",
         [DocumentType.PurchaseReturn] = "PR",
-        [DocumentType.Receipt] = "RCV",
-        [DocumentType.Payment] = "PAY",
+        [DocumentType.PaymentIn] = "RCV",
+        [DocumentType.PaymentOut] = "PAY",
     };
 
     /// <summary>Format a sequence number into the final document number.</summary>

@@ -15,7 +15,7 @@ public class PaymentService
     /// <summary>
     /// The payment number comes from the current row count plus one, formatted by NumberingService.
     /// </summary>
-    private string NextNumber() => _numbering.Format(DocumentType.Payment, _ctx.Payments.Count() + 1);
+    private string NextNumber() => _numbering.Format(DocumentType.PaymentIn, _ctx.Payments.Count() + 1);
 
     /// <summary>
     /// Record a payment received from a customer. Optionally allocated to a specific invoice.

@@ -68,7 +68,7 @@ public class PurchaseReturnService
 
         // Only stock-tracked products are issued; untracked lines still count toward the totals.
         foreach (var l in list.Where(l => l.Product.TrackStock))
-            _stock.Issue(l.Product.Id, l.Quantity, ret.Number, StockMovementType.PurchaseReturn);
+            _stock.Issue(l.Product.Id, l.Quantity, ret.Number, StockMovementType.ReturnOut);
 
         // A refunded return, or one without a supplier, writes no ledger debit; otherwise the
         // debit equals the grand total.
@@ -76,7 +76,7 @@ public class PurchaseReturnService
         {
             _ctx.SupplierLedger.Add(new SupplierLedgerEntry
             {
-                SupplierId = supplier.Id, Type = LedgerEntryType.PurchaseReturn,
+                SupplierId = supplier.Id, Type = LedgerEntryType.CreditNote,
                 Debit = ret.GrandTotal, Reference = ret.Number, DeviceId = _deviceId,
             });
             _ctx.SaveChanges();

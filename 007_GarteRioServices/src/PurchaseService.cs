@@ -101,7 +101,7 @@ public class PurchaseService
     {
         var list = cart.ToList();
         if (list.Count == 0) throw new InvalidOperationException("Entry has no lines");
-        var doc = Build(DocumentType.Entry, supplier, list, inclusive, decimals, supplierInvoiceNo);
+        var doc = Build(DocumentType.PurchaseEntry, supplier, list, inclusive, decimals, supplierInvoiceNo);
         doc.AmountPaid = amountPaid;
         doc.PaymentMethod = method;
         // Entries start open, which is the status conversion also requires of orders.
@@ -123,7 +123,7 @@ public class PurchaseService
                 // Stock is valued without tax: 10 units with a line net of 50 give a unit cost of
                 // 5; zero quantity gives 0 to avoid dividing by zero.
                 decimal unitCost = l.Quantity > 0 ? l.LineNet / l.Quantity : 0; // tax-exclusive unit cost
-                _stock.Receive(l.ProductId, l.Quantity, unitCost, doc.Number, StockMovementType.Purchase);
+                _stock.Receive(l.ProductId, l.Quantity, unitCost, doc.Number, StockMovementType.PurchaseIn);
             }
         }
         doc.StockReceived = receiveStock;
@@ -133,7 +133,7 @@ public class PurchaseService
         {
             _ctx.SupplierLedger.Add(new SupplierLedgerEntry
             {
-                SupplierId = supplier.Id, Type = LedgerEntryType.Purchase, Credit = doc.Balance,
+                SupplierId = supplier.Id, Type = LedgerEntryType.Invoice, Credit = doc.Balance,
                 Reference = doc.Number, DeviceId = _deviceId,
             });
         }

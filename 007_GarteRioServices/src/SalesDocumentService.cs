@@ -102,7 +102,7 @@ public class SalesDocumentService
         var srcLines = _ctx.SalesDocLines.Where(l => l.DocumentId == source.Id).ToList();
 
         // Invoice: post a real sale and mark the source converted.
-        if (target == DocumentType.Invoice)
+        if (target == DocumentType.SalesInvoice)
         {
             // Carry the source lines over as a cart.
             var cart = BuildCart(srcLines);
@@ -180,7 +180,7 @@ public class SalesDocumentService
             // Products that are missing or have TrackStock off are skipped and get no stock
             // movement.
             if (p is null || !p.TrackStock) continue;
-            _stock.Issue(l.ProductId, l.Quantity, doc.Number, StockMovementType.SaleIssue);
+            _stock.Issue(l.ProductId, l.Quantity, doc.Number, StockMovementType.SaleOut);
         }
     }
 

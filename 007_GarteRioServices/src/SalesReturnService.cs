@@ -86,7 +86,7 @@ public class SalesReturnService
         // Back into stock at the product's purchase price.
         foreach (var l in list.Where(l => l.Product.TrackStock))
             _stock.Receive(l.Product.Id, l.Quantity,
-                l.Product.PurchasePrice ?? 0, ret.Number, StockMovementType.SaleReturn);
+                l.Product.PurchasePrice ?? 0, ret.Number, StockMovementType.ReturnIn);
 
         // Give the customer a credit unless it's a cash refund.
         if (customer is not null && !refunded)
@@ -94,7 +94,7 @@ public class SalesReturnService
             _ctx.CustomerLedger.Add(new CustomerLedgerEntry
             {
                 CustomerId = customer.Id,
-                Type = LedgerEntryType.Return,
+                Type = LedgerEntryType.CreditNote,
                 Credit = ret.GrandTotal,
                 Reference = ret.Number,
                 DeviceId = _deviceId

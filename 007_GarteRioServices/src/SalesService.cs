@@ -128,7 +128,7 @@ public class SalesService
             BillDiscount = billDiscount,
             PricesIncludeTax = pricesIncludeTax,
             PaymentMethod = method,
-            Status = DocumentStatus.Open,
+            Status = DocumentStatus.Posted,
             DeviceId = _deviceId,
         };
         foreach (var c in lines)
@@ -167,7 +167,7 @@ public class SalesService
         // never for amount-only bills (no items).
         if (issueStock)
             foreach (var c in lines.Where(c => c.Product.TrackStock))
-                _stock.Issue(c.Product.Id, c.Quantity, s.Number, StockMovementType.Sale);
+                _stock.Issue(c.Product.Id, c.Quantity, s.Number, StockMovementType.SaleOut);
 
         // Only named customers get a ledger debit; an unpaid balance on a cash-customer sale is
         // left only on the invoice.
@@ -175,7 +175,7 @@ public class SalesService
         {
             _ctx.CustomerLedger.Add(new CustomerLedgerEntry
             {
-                CustomerId = customer.Id, Type = LedgerEntryType.Debit,
+                CustomerId = customer.Id, Type = LedgerEntryType.Invoice,
                 Debit = s.Balance, Reference = s.Number, DeviceId = _deviceId
             });
         }
@@ -185,7 +185,7 @@ public class SalesService
         {
             _ctx.Payments.Add(new Payment
             {
-                Number = NextNumber(DocumentType.Receipt),
+                Number = NextNumber(DocumentType.PaymentIn),
                 CustomerId = customer?.Id, CustomerName = s.CustomerName,
                 Amount = amountPaid, Method = method, AllocatedInvoiceId = s.Id,
                 Note = "POS payment", DeviceId = _deviceId

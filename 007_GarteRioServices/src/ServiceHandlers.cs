@@ -1,5 +1,6 @@
 namespace GarteRio.Services;
 using GarteRio.Core; using GarteRio.Data; using GarteRio.Sync;
+using DocType = GarteRio.Core.DocumentType; using MovType = GarteRio.Core.StockMovementType;
 
 /// <summary>
 /// Builds the VAT return and the corporate tax figures from stored records for a date range.
@@ -29,7 +30,7 @@ public class TaxService
         decimal returnOutputNet = salesReturns.Select(r => r.Subtotal).Sum();
         decimal returnOutputVat = salesReturns.Select(r => r.TaxTotal).Sum();
 
-        var pdIds = _ctx.PurchaseDocuments.Where(d => d.Type == DocType.PurchaseInvoice
+        var pdIds = _ctx.PurchaseDocuments.Where(d => d.Type == DocType.PurchaseEntry
                                                    && d.DocumentDate >= from && d.DocumentDate < toEnd).Select(d => d.Id).ToList();
         var pdLines = _ctx.PurchaseLines.Where(l => pdIds.Contains(l.DocumentId)).ToList();
         decimal inputNet = pdLines.Where(l => l.LineTax > 0).Select(l => l.LineNet).Sum();
@@ -56,9 +57,9 @@ public class TaxService
         // stock is subtracted. Example: a sale of -3 at 10 gives 30, and a return of 1 at 10
         // leaves 20.
         decimal goodsGrossProfit =
-            _ctx.StockMovements.Where(m => m.Type == MovType.Sale && m.MovementDate >= from && m.MovementDate < toEnd)
+            _ctx.StockMovements.Where(m => m.Type == MovType.SaleOut && m.MovementDate >= from && m.MovementDate < toEnd)
                                .Select(m => -m.Quantity * m.UnitCost).ToList().Sum()
-            - _ctx.StockMovements.Where(m => m.Type == MovType.Return && m.MovementDate >= from && m.MovementDate < toEnd)
+            - _ctx.StockMovements.Where(m => m.Type == MovType.ReturnIn && m.MovementDate >= from && m.MovementDate < toEnd)
                                  .Select(m => m.Quantity * m.UnitCost).ToList().Sum();
 
         return CorporateTaxCalculator.Build(totalIncome, goodsGrossProfit, otherExpenses, threshold, ratePercent);

@@ -30,7 +30,7 @@ public class StockService
 
     /// <summary>Post a stock receipt (opening balance / purchase / return).</summary>
     public void Receive(Guid productId, decimal qty, decimal unitCost, string? reference = null,
-        StockMovementType type = StockMovementType.Purchase)
+        StockMovementType type = StockMovementType.PurchaseIn)
     {
         // Zero and negative quantities are rejected here; negative changes go through Issue via
         // Adjust.
@@ -43,7 +43,7 @@ public class StockService
     }
 
     /// <summary>Issue (sell) stock FIFO. Returns total cost of goods sold.</summary>
-    public decimal Issue(Guid productId, decimal qty, string? reference = null, StockMovementType type = StockMovementType.Sale)
+    public decimal Issue(Guid productId, decimal qty, string? reference = null, StockMovementType type = StockMovementType.SaleOut)
     {
         if (qty <= 0) throw new ArgumentException("Quantity must be positive", nameof(qty));
         // Oldest purchase first, with creation time breaking ties, so FIFO takes from the earliest
@@ -77,8 +77,8 @@ public class StockService
         if (signedQty == 0) return;
         // The reason becomes the movement reference, and a negative amount is flipped to a
         // positive issue quantity.
-        if (signedQty > 0) Receive(productId, signedQty, unitCost, reason, StockMovementType.AdjustmentIn);
-        else Issue(productId, -signedQty, reason, StockMovementType.AdjustmentOut);
+        if (signedQty > 0) Receive(productId, signedQty, unitCost, reason, StockMovementType.AdjustIn);
+        else Issue(productId, -signedQty, reason, StockMovementType.AdjustOut);
     }
 
     /// <summary>Set opening balance.</summary>

@@ -23,7 +23,7 @@ public class SupplierService
         if (s.OpeningBalance != 0)
         {
             // supplier opening balance is a payable: +ve owed => credit in debit-positive convention
-            _ctx.SupplierLedger.Add(new SupplierLedgerEntry { SupplierId = s.Id, Type = LedgerEntryType.Opening,
+            _ctx.SupplierLedger.Add(new SupplierLedgerEntry { SupplierId = s.Id, Type = LedgerEntryType.OpeningBalance,
                 Credit = s.OpeningBalance > 0 ? s.OpeningBalance : 0, Debit = s.OpeningBalance < 0 ? -s.OpeningBalance : 0,
                 Reference = "Opening", DeviceId = _deviceId });
             _ctx.SaveChanges();

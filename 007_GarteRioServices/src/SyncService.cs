@@ -8,6 +8,9 @@ namespace GarteRio.Services;
 
 public class SyncSummary { public int Pushed; public int Pulled; public long Watermark; }
 
+/// <summary>The two values of <see cref="SyncEntity.SyncState"/>.</summary>
+internal static class SyncState { public const int PendingSync = 0, Synced = 1; }
+
 public class SyncService
 {
     private readonly GarteRioContext _ctx;
@@ -141,13 +144,13 @@ internal sealed class SyncSet<T> : ISyncSet where T : SyncEntity
         var existing = _set.IgnoreQueryFilters().FirstOrDefault(e => e.Id == dto.Id);
         var decision = SyncMerge.Decide(existing != null, existing?.UpdatedUtc ?? default, incoming.UpdatedUtc);
 
-        if (decision == SyncDecision.Insert)
+        if (decision == SyncDecision.InsertNew)
         {
             // Rows from the server are marked Synced so they are not pushed back.
             incoming.SyncState = SyncState.Synced;
             _set.Add(incoming);
         }
-        else if (decision == SyncDecision.Update)
+        else if (decision == SyncDecision.ApplyUpdate)
         {
             _ctx.Entry(existing!).CurrentValues.SetValues(incoming);
             existing!.SyncState = SyncState.Synced;

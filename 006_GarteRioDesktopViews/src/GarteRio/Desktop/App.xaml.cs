@@ -52,10 +52,10 @@ public partial class App : System.Windows.Application
         // Must be initialised before RefreshLicense, which reads trial state from this data
         // folder.
         LicenseManager.Init(
-            LicenseManager.AppPlatform.Update,
+            LicenseManager.AppPlatform.Desktop,
             dataDir,
             // Public key that licence signatures are verified against.
-            publicKeyPem: "REPLACE_WITH_YOUR_PUBLIC_KEY",
+            publicKeySpkiB64: "REPLACE_WITH_YOUR_PUBLIC_KEY",
             null);
         RefreshLicense();
 
@@ -63,13 +63,16 @@ public partial class App : System.Windows.Application
         // keeps the app from ever opening writable.
         if (!License.CanWrite)
         {
-            // Trial over / read-only: require activation before showing the app.
+            // Trial over / read-only: require activation before showing the app. Closing the gate
+            // must not end the application, or a passed gate would never reach MainWindow.
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var gate = new Views.ActivationWindow(mustActivate: true);
             gate.ShowDialog();
             // The dialog may have activated a key; re-read the state rather than trusting its
             // DialogResult.
             RefreshLicense();
             if (!License.CanWrite) { Shutdown(); return; }
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
         }
     }
 }
