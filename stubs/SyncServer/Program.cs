@@ -1,6 +1,7 @@
 // Stand-in for the GarteRio cloud sync server, which is not part of this repository. It keeps
 // each tenant's records in memory and speaks the push/pull protocol that HttpSyncTransport uses.
 // Start: dotnet run --project stubs/SyncServer   (listens on http://localhost:5080)
+using GarteRio.Core;
 using GarteRio.Sync;
 
 SyncServer.Build(args).Run();
@@ -28,19 +29,24 @@ public static class SyncServer
 
         app.MapGet("/", () => "GarteRio sync server stand-in");
 
-        // Each pushed record gets the next sequence number and replaces any older copy of the same row.
+        // A pushed record replaces an older copy of the same row under the next sequence number;
+        // one no newer than the copy held is not accepted (last write wins, as on the devices).
         app.MapPost("/api/sync/push", (HttpRequest req, PushRequest body) =>
         {
             lock (tenants)
             {
                 if (Resolve(req) is not { } t) return Results.Unauthorized();
+                var accepted = 0;
                 foreach (var r in body.Records)
                 {
-                    t.Records.RemoveAll(x => x.Id == r.Id && x.EntityType == r.EntityType);
+                    var held = t.Records.FirstOrDefault(x => x.Id == r.Id && x.EntityType == r.EntityType);
+                    if (SyncMerge.Decide(held is not null, held?.UpdatedUtc ?? default, r.UpdatedUtc) == SyncDecision.Skip) continue;
+                    if (held is not null) t.Records.Remove(held);
                     r.ServerSeq = ++t.Seq;
                     t.Records.Add(r);
+                    accepted++;
                 }
-                return Results.Ok(new PushResponse { Accepted = body.Records.Count, ServerSeq = t.Seq });
+                return Results.Ok(new PushResponse { Accepted = accepted, ServerSeq = t.Seq });
             }
         });
 

@@ -1,0 +1,94 @@
+using GarteRio.Core;
+using GarteRio.Data;
+using GarteRio.Services;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+
+namespace GarteRio.Tests;
+
+/// <summary>What App.OnStartup runs (schema, settings, demo data) and Settings → Backups.</summary>
+public class StartupAndBackupTests
+{
+    [Fact]
+    public void Settings_AreCreatedOnceWithTheDefaultCountry_AndTakeAnotherCountrysDefaults()
+    {
+        using var book = new TestBook();
+        var svc = new SettingsService(book.Ctx);
+
+        var s = svc.Load();
+        Assert.Equal((CountryCode.AE, "AED", 2, 5m), (s.Country, s.CurrencyCode, s.CurrencyDecimals, s.TaxRate));
+
+        svc.ApplyCountry(s, CountryCode.BH);
+        s.CompanyName = "Pearl Trading";
+        svc.Save(s);
+
+        using var read = book.Open();
+        var again = new SettingsService(read).Load();
+        Assert.Equal(("Pearl Trading", "BHD", 3, 10m), (again.CompanyName, again.CurrencyCode, again.CurrencyDecimals, again.TaxRate));
+        Assert.Single(read.CompanySettings);
+    }
+
+    [Fact]
+    public void DemoData_IsSeededIntoAnEmptyBookOnlyOnce()
+    {
+        using var book = new TestBook();
+
+        new DemoDataService(book.Ctx).Load();
+        new DemoDataService(book.Ctx).Load();
+
+        Assert.Equal(new[] { "P-1001", "P-1002" }, book.Ctx.Products.OrderBy(p => p.Sku).Select(p => p.Sku));
+        Assert.Equal(2, book.Ctx.Categories.Count());
+        Assert.Single(book.Ctx.Customers);
+        Assert.Single(book.Ctx.Suppliers);
+    }
+
+    [Fact]
+    public void SchemaManager_UpgradesABookFromABuildWithoutTheExpensesTable()
+    {
+        var dir = Directory.CreateTempSubdirectory("garterio-old-").FullName;
+        var path = Path.Combine(dir, "garterio.db");
+        using (var old = new GarteRioContext(path))
+        {
+            old.Database.EnsureCreated();
+            old.Database.ExecuteSqlRaw("DROP TABLE Expenses");
+        }
+
+        using (var ctx = new GarteRioContext(path))
+        {
+            SchemaManager.EnsureReady(ctx);
+            var expenses = new ExpenseService(ctx);
+            expenses.Add(new Expense { Category = "Rent", Amount = 10m });
+            Assert.Equal(10m, expenses.Recent().Single().Amount);
+        }
+        SqliteConnection.ClearAllPools();
+    }
+
+    [Fact]
+    public void Backup_RestoresOnlyWithItsRecoveryCode_TypedAnyWay()
+    {
+        using var book = new TestBook();
+        book.Product("A1", 5m);
+        var code = RecoveryCode.GetOrCreate(book.Dir);
+        Assert.Equal(code, RecoveryCode.GetOrCreate(book.Dir));
+        var file = Path.Combine(book.Dir, "Backups", BackupService.SuggestFileName("Pearl Trading", DateTime.Now));
+
+        var made = BackupService.Create(book.DbPath, file, code, "1.0.0", "Desktop", "Pearl Trading");
+        book.Product("B1", 5m);
+        SqliteConnection.ClearAllPools();
+        var target = Path.Combine(book.Dir, "restored.db");
+        var safety = Path.Combine(book.Dir, "Backups", "before-restore.db");
+
+        var wrong = Assert.Throws<InvalidOperationException>(() => BackupService.Restore(file, target, "AAAA-BBBB-CCCC-DDDD", safety));
+        Assert.Contains(made.KeyHint, wrong.Message);
+        Assert.False(File.Exists(target));
+
+        var typed = " " + code.Replace("-", " ").ToLowerInvariant() + " ";
+        var info = BackupService.Restore(file, target, new[] { "wrong", typed }, safety);
+
+        Assert.Equal("Pearl Trading", info.Company);
+        Assert.Equal(made.KeyHint, RecoveryCode.HintFor(typed));
+        Assert.Equal(new[] { made.FileName }, BackupService.List(Path.GetDirectoryName(file)!).Select(b => b.FileName));
+        using var restored = new GarteRioContext(target);
+        Assert.Equal(new[] { "A1" }, restored.Products.Select(p => p.Sku));
+    }
+}
