@@ -20,11 +20,12 @@ public class StartupAndBackupTests
 
         svc.ApplyCountry(s, CountryCode.BH);
         s.CompanyName = "Pearl Trading";
+        s.Language = Language.Ar;
         svc.Save(s);
 
         using var read = book.Open();
         var again = new SettingsService(read).Load();
-        Assert.Equal(("Pearl Trading", "BHD", 3, 10m), (again.CompanyName, again.CurrencyCode, again.CurrencyDecimals, again.TaxRate));
+        Assert.Equal(("Pearl Trading", "BHD", 3, 10m, Language.Ar), (again.CompanyName, again.CurrencyCode, again.CurrencyDecimals, again.TaxRate, again.Language));
         Assert.Single(read.CompanySettings);
     }
 
