@@ -3,6 +3,7 @@ using GarteRio.Licensing;
 namespace GarteRio.Tests;
 
 /// <summary>The licence check from outside, as App.OnStartup initialises it; no key is made here.</summary>
+[Collection("Process-wide state")]
 public class LicensingTests
 {
     private static string Init()

@@ -3,6 +3,7 @@ using GarteRio.Localization;
 
 namespace GarteRio.Tests;
 
+[Collection("Process-wide state")]
 public class LocalizationTests
 {
     [Fact]

@@ -1,12 +1,15 @@
 using GarteRio.Core;
 using GarteRio.Data;
+using GarteRio.Licensing;
+using GarteRio.Localization;
 using GarteRio.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
 namespace GarteRio.Tests;
 
-/// <summary>What App.OnStartup runs (schema, settings, demo data) and Settings → Backups.</summary>
+/// <summary>What App.OnStartup runs (schema, settings, demo data, trial) and Settings → Backups.</summary>
+[Collection("Process-wide state")]
 public class StartupAndBackupTests
 {
     [Fact]
@@ -30,17 +33,24 @@ public class StartupAndBackupTests
     }
 
     [Fact]
-    public void DemoData_IsSeededIntoAnEmptyBookOnlyOnce()
+    public void ProgramStart_PreparesTheBook_SeedsDemoDataOnce_AndOpensOnTheTrial()
     {
         using var book = new TestBook();
 
-        new DemoDataService(book.Ctx).Load();
-        new DemoDataService(book.Ctx).Load();
+        for (var start = 0; start < 2; start++)
+        {
+            using var ctx = book.Open();
+            var settings = new SettingsService(ctx).Load();
+            Loc.SetLanguage(settings.Language);
+            new DemoDataService(ctx).Load();
+            LicenseManager.Init(LicenseManager.AppPlatform.Desktop, book.Dir, LicenseService.DefaultPublicKeySpkiB64);
+            var licence = LicenseManager.Current();
+            Assert.Equal((true, true, LicenseManager.TrialDays), (licence.Trial, licence.CanWrite, licence.DaysLeft));
+        }
 
         Assert.Equal(new[] { "P-1001", "P-1002" }, book.Ctx.Products.OrderBy(p => p.Sku).Select(p => p.Sku));
-        Assert.Equal(2, book.Ctx.Categories.Count());
-        Assert.Single(book.Ctx.Customers);
-        Assert.Single(book.Ctx.Suppliers);
+        Assert.Equal((2, 1, 1, 1), (book.Ctx.Categories.Count(), book.Ctx.Customers.Count(), book.Ctx.Suppliers.Count(), book.Ctx.CompanySettings.Count()));
+        Assert.Equal(Language.En, Loc.Current);
     }
 
     [Fact]
