@@ -120,7 +120,7 @@ public class ReportService
             }).ToList();
 
     /// <summary>
-    /// Only documents of type PurchaseInvoice count; other purchase document types are left out of
+    /// Only documents of type PurchaseEntry count; other purchase document types are left out of
     /// the register.
     /// </summary>
     public List<PurchaseReportRow> PurchaseReport(DateTime from, DateTime to) =>

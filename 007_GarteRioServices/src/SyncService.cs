@@ -155,6 +155,6 @@ internal sealed class SyncSet<T> : ISyncSet where T : SyncEntity
             _ctx.Entry(existing!).CurrentValues.SetValues(incoming);
             existing!.SyncState = SyncState.Synced;
         }
-        // KeepLocal: do nothing
+        // Skip: the local copy is as new or newer, so it stays
     }
 }
