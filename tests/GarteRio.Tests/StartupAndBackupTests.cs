@@ -56,22 +56,14 @@ public class StartupAndBackupTests
     [Fact]
     public void SchemaManager_UpgradesABookFromABuildWithoutTheExpensesTable()
     {
-        var dir = Directory.CreateTempSubdirectory("garterio-old-").FullName;
-        var path = Path.Combine(dir, "garterio.db");
-        using (var old = new GarteRioContext(path))
-        {
-            old.Database.EnsureCreated();
-            old.Database.ExecuteSqlRaw("DROP TABLE Expenses");
-        }
+        using var book = new TestBook();
+        book.Ctx.Database.ExecuteSqlRaw("DROP TABLE Expenses");
 
-        using (var ctx = new GarteRioContext(path))
-        {
-            SchemaManager.EnsureReady(ctx);
-            var expenses = new ExpenseService(ctx);
-            expenses.Add(new Expense { Category = "Rent", Amount = 10m });
-            Assert.Equal(10m, expenses.Recent().Single().Amount);
-        }
-        SqliteConnection.ClearAllPools();
+        using var ctx = book.Open();
+        var expenses = new ExpenseService(ctx);
+        expenses.Add(new Expense { Category = "Rent", Amount = 10m });
+
+        Assert.Equal(10m, expenses.Recent().Single().Amount);
     }
 
     [Fact]
