@@ -9,9 +9,10 @@ public static class MoneyWords
         // Truncation toward zero keeps the sign on the whole part; a negative amount yields a
         // negative fraction that is never printed.
         var whole  = (long)decimal.Truncate(amount);
-        // Only two minor digits are spoken, so three-decimal currencies lose the third digit.
-        // Example: 500.205 gives frac 20.
-        var frac   = (int)decimal.Round((amount - whole) * 100m);
+        // Minor units follow the currency's decimals, so three-decimal currencies speak thousandths.
+        // Example: 500.205 KWD gives frac 205, 500.20 AED gives 20.
+        var decimals = CountryProfile.All.FirstOrDefault(p => p.Currency.CurrencyCode == currencyCode)?.Currency.Decimals ?? 2;
+        var frac   = (int)decimal.Round((amount - whole) * (decimal)Math.Pow(10, decimals));
 
         var result = $"{(major)} {Words(whole)}";
         // A zero fraction drops the minor part entirely, e.g. 500.00 reads "UAE Dirhams Five

@@ -55,8 +55,11 @@ public class ExpenseService
 
     private string NextNumber()
     {
-        // Numbers come from the row count plus one, e.g. 41 expenses give EXP-00042.
+        // Numbers come from the row count plus one, e.g. 41 expenses give EXP-00042; a number still
+        // in use after a delete is skipped.
         var n = _ctx.Expenses.Count() + 1;
-        return $"EXP-{n:D5}";
+        var number = $"EXP-{n:D5}";
+        while (_ctx.Expenses.Any(e => e.Number == number)) number = $"EXP-{++n:D5}";
+        return number;
     }
 }

@@ -128,6 +128,7 @@ public class SalesDocumentService
             CustomerName = source.CustomerName,
             PricesIncludeTax = source.PricesIncludeTax,
             SourceDocumentId = source.Id,
+            StockIssued = source.StockIssued,
             DeviceId = _deviceId,
         };
         // Lines are copied with their stored amounts, not recalculated, so the new document keeps
@@ -146,7 +147,7 @@ public class SalesDocumentService
         _ctx.SaveChanges();
 
         // Checking the source's flag keeps a chain from issuing stock twice; if the source already
-        // issued, the new document keeps StockIssued false.
+        // issued, the new document carries its StockIssued flag on.
         if (DocumentFlow.TargetIssuesStock(target) && !source.StockIssued)
         {
             IssueStockFor(next);

@@ -25,12 +25,17 @@ public class SalesService
 
     private string NextNumber(DocumentType type)
     {
-        // The next number is the current row count plus one. It is only unique while rows are
-        // never deleted and one writer posts at a time.
+        // The next number follows the current row count; a number already taken, such as a typed
+        // or deleted one, is skipped. Two devices posting at once before a sync can still clash.
         int count = type == DocumentType.SalesInvoice
             ? _ctx.SalesInvoices.Count() + 1
             : _ctx.Payments.Count() + 1;
-        return _numbering.Format(type, count);
+        var number = _numbering.Format(type, count);
+        while (type == DocumentType.SalesInvoice
+            ? _ctx.SalesInvoices.IgnoreQueryFilters().Any(i => i.Number == number)
+            : _ctx.Payments.IgnoreQueryFilters().Any(p => p.Number == number))
+            number = _numbering.Format(type, ++count);
+        return number;
     }
 
     /// <summary>Preview totals for the in-progress cart (no DB write).</summary>
@@ -50,9 +55,10 @@ public class SalesService
         decimal? amountOnlyTotal = null, decimal amountOnlyTaxRate = 0m,
         decimal billDiscount = 0m)
     {
-        // The cart is read once here; the bill discount below is added to these CartLine objects,
-        // so the caller's cart is changed too.
-        var lines = cart.ToList();
+        // The cart is copied once here, so the bill discount below is added to the copies and the
+        // caller's cart can be posted again unchanged.
+        var lines = cart.Select(c => new CartLine { Product = c.Product, Quantity = c.Quantity,
+            Discount = c.Discount, PriceOverride = c.PriceOverride }).ToList();
         bool amountOnly = lines.Count == 0;
         // An empty cart is only allowed as an amount-only bill, and then the entered total must be
         // positive; a null or zero total throws.
@@ -158,40 +164,53 @@ public class SalesService
             s.Subtotal = totals.Subtotal; s.TaxTotal = totals.TaxTotal; s.GrandTotal = totals.GrandTotal;
         }
         s.AmountPaid = amountPaid;
-        _ctx.SalesInvoices.Add(s);
-        // The first save runs before stock issue and payment, so the invoice is stored even if a
-        // later step throws.
-        _ctx.SaveChanges();
-
-        // Issue stock only for lines that track stock (services don't), and
-        // never for amount-only bills (no items).
-        if (issueStock)
-            foreach (var c in lines.Where(c => c.Product.TrackStock))
-                _stock.Issue(c.Product.Id, c.Quantity, s.Number, StockMovementType.SaleOut);
-
-        // Only named customers get a ledger debit; an unpaid balance on a cash-customer sale is
-        // left only on the invoice.
-        if (customer is not null && s.Balance > 0)
+        // One transaction holds the invoice, its stock issue, ledger debit and payment.
+        using var tx = _ctx.Database.BeginTransaction();
+        try
         {
-            _ctx.CustomerLedger.Add(new CustomerLedgerEntry
+            _ctx.SalesInvoices.Add(s);
+            // The first save runs before stock issue and payment, inside the transaction, so a later
+            // step that throws takes the invoice back out with it.
+            _ctx.SaveChanges();
+
+            // Issue stock only for lines that track stock (services don't), and
+            // never for amount-only bills (no items).
+            if (issueStock)
+                foreach (var c in lines.Where(c => c.Product.TrackStock))
+                    _stock.Issue(c.Product.Id, c.Quantity, s.Number, StockMovementType.SaleOut);
+
+            // Only named customers get a ledger debit; an unpaid balance on a cash-customer sale is
+            // left only on the invoice.
+            if (customer is not null && s.Balance > 0)
             {
-                CustomerId = customer.Id, Type = LedgerEntryType.Invoice,
-                Debit = s.Balance, Reference = s.Number, DeviceId = _deviceId
-            });
+                _ctx.CustomerLedger.Add(new CustomerLedgerEntry
+                {
+                    CustomerId = customer.Id, Type = LedgerEntryType.Invoice,
+                    Debit = s.Balance, Reference = s.Number, DeviceId = _deviceId
+                });
+            }
+            // The receipt number is worked out before the new Payment is saved, so it counts only
+            // payments already stored.
+            if (amountPaid > 0)
+            {
+                _ctx.Payments.Add(new Payment
+                {
+                    Number = NextNumber(DocumentType.PaymentIn),
+                    CustomerId = customer?.Id, CustomerName = s.CustomerName,
+                    Amount = amountPaid, Method = method, AllocatedInvoiceId = s.Id,
+                    Note = "POS payment", DeviceId = _deviceId
+                });
+            }
+            _ctx.SaveChanges();
+            tx.Commit();
         }
-        // The receipt number is worked out before the new Payment is saved, so it counts only
-        // payments already stored.
-        if (amountPaid > 0)
+        catch
         {
-            _ctx.Payments.Add(new Payment
-            {
-                Number = NextNumber(DocumentType.PaymentIn),
-                CustomerId = customer?.Id, CustomerName = s.CustomerName,
-                Amount = amountPaid, Method = method, AllocatedInvoiceId = s.Id,
-                Note = "POS payment", DeviceId = _deviceId
-            });
+            // Roll the file back, then reload so the shared context forgets the same writes.
+            tx.Rollback();
+            foreach (var entry in _ctx.ChangeTracker.Entries().ToList()) entry.Reload();
+            throw;
         }
-        _ctx.SaveChanges();
         return s;
     }
 

@@ -25,6 +25,11 @@ public class TaxService
         decimal outputNet = lines.Where(l => l.LineTax > 0).Select(l => l.LineNet).Sum();
         decimal outputVat = lines.Select(l => l.LineTax).Sum();
         decimal zeroExempt = lines.Where(l => l.LineTax == 0).Select(l => l.LineNet).Sum();
+        // Amount-only bills have no lines, so their own net and tax are added the same way.
+        var amountOnly = _ctx.SalesInvoices.Where(i => i.IsAmountOnly && i.InvoiceDate >= from && i.InvoiceDate < toEnd).ToList();
+        outputNet += amountOnly.Where(i => i.TaxTotal > 0).Select(i => i.Subtotal).Sum();
+        outputVat += amountOnly.Select(i => i.TaxTotal).Sum();
+        zeroExempt += amountOnly.Where(i => i.TaxTotal == 0).Select(i => i.Subtotal).Sum();
 
         var salesReturns = _ctx.SalesReturns.Where(r => r.ReturnDate >= from && r.ReturnDate < toEnd).ToList();
         decimal returnOutputNet = salesReturns.Select(r => r.Subtotal).Sum();

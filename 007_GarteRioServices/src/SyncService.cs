@@ -39,6 +39,7 @@ public class SyncService
             new SyncSet<Core.PurchaseReturn>(ctx, ctx.PurchaseReturns),
             new SyncSet<Core.PurchaseReturnLine>(ctx, ctx.PurchaseReturnLines),
             new SyncSet<StockMovement>(ctx, ctx.StockMovements),
+            new SyncSet<CostLayer>(ctx, ctx.CostLayers),
             new SyncSet<Payment>(ctx, ctx.Payments),
             new SyncSet<PaymentOut>(ctx, ctx.PaymentsOut),
             new SyncSet<Core.CustomerLedgerEntry>(ctx, ctx.CustomerLedger),

@@ -92,7 +92,7 @@ public class CoreTests
     {
         Assert.Equal("UAE Dirhams Five Hundred and Fils Twenty only", MoneyWords.ToWords(500.20m, "AED"));
         Assert.Equal("Saudi Riyals One Million Two Hundred Fifty Thousand Fifteen only", MoneyWords.ToWords(1_250_015m, "SAR"));
-        Assert.Equal("Omani Rials Zero and Baisa Five only", MoneyWords.ToWords(0.05m, "OMR"));
+        Assert.Equal("Omani Rials Zero and Baisa Five Hundred only", MoneyWords.ToWords(0.5m, "OMR"));
     }
 
     [Fact]

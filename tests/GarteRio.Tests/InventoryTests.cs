@@ -81,6 +81,7 @@ public class InventoryTests
 
         Assert.Equal(160m, expenses.Total(day.AddDays(-1), day.AddDays(1)));
         Assert.Equal(2, expenses.Recent().Count);
+        Assert.Equal("EXP-00004", expenses.Add(new Expense { ExpenseDate = day, Amount = 5m }).Number);
     }
 
     [Fact]

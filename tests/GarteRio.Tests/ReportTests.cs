@@ -82,6 +82,10 @@ public class ReportTests
 
         var ct = tax.CorporateTax(From, To, otherExpenses: 10m, threshold: 0m, ratePercent: 9m);
         Assert.Equal((40m, 12m, 18m, 1.62m), (ct.Revenue, ct.Cogs, ct.TaxableIncome, ct.TaxDue));
+
+        new SalesService(book.Ctx).PostSale(new List<CartLine>(), null, 21m, PaymentMethod.Cash, true, 2, amountOnlyTotal: 21m, amountOnlyTaxRate: 5m);
+        var withBill = tax.VatReturn(From, To);
+        Assert.Equal((50m, 2.5m), (withBill.StandardSalesNet, withBill.OutputTax));
     }
 
     [Fact]

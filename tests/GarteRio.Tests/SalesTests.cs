@@ -34,6 +34,28 @@ public class SalesTests
     }
 
     [Fact]
+    public void AFailedSale_WritesNothing_AndAutoNumbersSkipATypedNumber()
+    {
+        using var book = new TestBook();
+        var p = book.Product("W1", 10.5m);
+        new StockService(book.Ctx).Receive(p.Id, 5, 2m);
+        var sales = new SalesService(book.Ctx);
+        var cart = new List<CartLine> { new() { Product = p, Quantity = 2 }, new() { Product = book.Product("W2", 5m), Quantity = 0 } };
+
+        Assert.Throws<ArgumentException>(() => sales.PostSale(cart, null, 21m, PaymentMethod.Cash, true, 2));
+        using (var read = book.Open())
+            Assert.Equal((0, 5m), (read.SalesInvoices.Count(), new StockService(read).GetOnHand(p.Id)));
+
+        cart.RemoveAt(1);
+        sales.PostSale(cart, null, 21m, PaymentMethod.Cash, true, 2, number: "INV-000002");
+        var next = sales.PostSale(cart, null, 21m, PaymentMethod.Cash, true, 2);
+
+        Assert.Equal("INV-000003", next.Number);
+        using var after = book.Open();
+        Assert.Equal((1m, 1m), (new StockService(after).GetOnHand(p.Id), after.CostLayers.Single().RemainingQty));
+    }
+
+    [Fact]
     public void CreditSale_DebitsTheUnpaidPart_AndDatesItsDueDayByTheTerms()
     {
         using var book = new TestBook();

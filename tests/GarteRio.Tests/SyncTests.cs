@@ -41,5 +41,16 @@ public class SyncTests
         using (var readB = b.Open()) Assert.Equal("Water 1L", readB.Products.Single().Name);
         var idle = await Device(b, "B").SyncAsync();
         Assert.Equal((0, 0, again.Watermark), (idle.Pushed, idle.Pulled, idle.Watermark));
+
+        var q = a.Product("W2", 10.5m);
+        new StockService(a.Ctx, "A").Receive(q.Id, 5, 4m);
+        await Device(a, "A").SyncAsync();
+        await Device(b, "B").SyncAsync();
+        new SalesService(b.Ctx, "B").PostSale(new[] { new CartLine { Product = b.Ctx.Products.Single(x => x.Sku == "W2"), Quantity = 2 } },
+            null, 21m, PaymentMethod.Cash, true, 2);
+        Assert.Equal(4m, b.Ctx.StockMovements.Single(m => m.Type == StockMovementType.SaleOut).UnitCost);
+        await Device(b, "B").SyncAsync();
+        await Device(a, "A").SyncAsync();
+        using (var readA = a.Open()) Assert.Equal(12m, new StockService(readA).GetStockValue(q.Id));
     }
 }
