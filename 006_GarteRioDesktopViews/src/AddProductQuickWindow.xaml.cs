@@ -53,7 +53,9 @@ public partial class AddProductQuickWindow : Window
 
         try
         {
-            Saved = _products.Add(p);
+            // A retry after a failed stock receipt keeps the product already saved instead of adding
+            // it twice.
+            Saved ??= _products.Add(p);
             // Stock is received only after Add succeeds, because it needs the saved Id; a failure
             // here still leaves the product saved.
             if (opening > 0)

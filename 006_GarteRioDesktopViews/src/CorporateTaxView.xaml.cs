@@ -12,6 +12,7 @@ public partial class CorporateTaxView : UserControl
     readonly CurrencyConfig _cur;
     readonly CompanySettings _s = App.Settings;
     CorporateTaxResult? _last;
+    string _lastPeriod = "";
 
     public CorporateTaxView()
     {
@@ -41,6 +42,7 @@ public partial class CorporateTaxView : UserControl
         // Print uses this last result, so changing the inputs without pressing Compute prints
         // figures from the earlier inputs.
         _last = r;
+        _lastPeriod = $"{from:dd-MMM-yyyy} – {to:dd-MMM-yyyy}";
         ResultPanel.Children.Clear();
         AddRow("Revenue (net of VAT)", Fmt(r.Revenue));
         AddRow("Cost of goods sold (COGS)", Fmt(r.Cogs));
@@ -75,10 +77,8 @@ public partial class CorporateTaxView : UserControl
             new { L = $"Taxable above threshold @ {r.RatePercent:0.##}%", V = r.TaxableAboveThreshold },
             new { L = "Estimated Corporate Tax due", V = r.TaxDue }
         };
-        // The period shown here is read from the pickers when printing, not from when Compute ran,
-        // and an empty picker shows today.
-        var from = DpFrom.SelectedDate ?? DateTime.Today; var to = DpTo.SelectedDate ?? DateTime.Today;
-        ReportPrinter.Print(_s.CompanyName, "Corporate Tax (estimate)", $"{from:dd-MMM-yyyy} – {to:dd-MMM-yyyy}", rows);
+        // The period shown here is the one Compute ran for, like the figures.
+        ReportPrinter.Print(_s.CompanyName, "Corporate Tax (estimate)", _lastPeriod, rows);
     }
 
     string Fmt(decimal v) => _cur.Format(v);

@@ -53,6 +53,7 @@ namespace GarteRio.Desktop.Views
             FName.Text = FNameAr.Text = FPhone.Text = FEmail.Text = "";
             FTrn.Text = FAddress.Text = "";
             FOpening.Text = "0";
+            FOpening.IsEnabled = true;
             FLimit.Text = "0";
             LblBalance.Text = "Outstanding: —";
             Status.Text = "";
@@ -69,6 +70,7 @@ namespace GarteRio.Desktop.Views
             FTrn.Text = c.TaxRegistrationNumber ?? "";
             FAddress.Text = c.Address ?? "";
             FOpening.Text = c.OpeningBalance.ToString();
+            FOpening.IsEnabled = false;   // posted when the customer was added; Save never rewrites it
             FLimit.Text = c.CreditLimit.ToString();
             // The outstanding amount comes from the service for this customer id, not from the
             // opening balance field.

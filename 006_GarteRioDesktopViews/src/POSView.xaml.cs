@@ -101,7 +101,9 @@ public partial class POSView : UserControl
 
         if (string.IsNullOrEmpty(q))
         {
+            // The old suggestions go too, so Enter on the empty box adds nothing.
             SuggestPopup.IsOpen = false;
+            SuggestList.ItemsSource = null;
             return;
         }
         // On-hand stock is fetched once per match on every keystroke.
@@ -186,9 +188,9 @@ public partial class POSView : UserControl
     /// <summary>Choosing a product in the panel (Enter or a click) adds it.</summary>
     void SuggestList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Selecting a row, even with the Down arrow, commits it at once; CommitPick clears the
-        // list so the same row isn't added twice.
-        if (SuggestList.SelectedItem is SuggestRow row)
+        // Only a click commits at once, so the arrow keys can browse and Enter picks; CommitPick
+        // clears the list so the same row isn't added twice.
+        if (Mouse.LeftButton == MouseButtonState.Pressed && SuggestList.SelectedItem is SuggestRow row)
             CommitPick(row.Product);
     }
 
@@ -289,9 +291,9 @@ public partial class POSView : UserControl
         // from the last auto-filled value it is left alone on every recalculation.
         if (string.IsNullOrWhiteSpace(TxtPaid.Text) || TxtPaid.Text == _lastAutoPaid)
         {
-            // "0.##" keeps at most two decimals, so a payable of 12.5 shows as "12.5" and 12 as
-            // "12".
-            TxtPaid.Text = payable.ToString("0.##");
+            // At most the currency's decimals, so at two a payable of 12.5 shows as "12.5" and 12
+            // as "12", and at three 12.505 stays "12.505".
+            TxtPaid.Text = payable.ToString("0." + new string('#', _s.CurrencyDecimals));
             _lastAutoPaid = TxtPaid.Text;
         }
     }

@@ -176,7 +176,11 @@ public partial class ProductsView : UserControl
             Status.Foreground = Brushes.Green; Status.Text = "✓ Saved";
         }
         catch (System.Exception ex)
-        { Status.Foreground = Brushes.Red; Status.Text = ex.Message; }
+        {
+            // The bound product takes back its stored values, so the grid shows nothing unsaved.
+            if (_current != null) { App.Db.Entry(_current).Reload(); Grid.Items.Refresh(); }
+            Status.Foreground = Brushes.Red; Status.Text = ex.Message;
+        }
     }
 
     private void BtnDelete_Click(object sender, RoutedEventArgs e)

@@ -20,6 +20,7 @@ public partial class PurchaseEntryView : UserControl
     private readonly CompanySettings _s = App.Settings;
     private readonly CurrencyConfig _cur;
     private bool _ready;
+    private string _lastAutoPaid = "";
 
     public PurchaseEntryView()
     {
@@ -82,9 +83,10 @@ public partial class PurchaseEntryView : UserControl
         LblSub.Text = _cur.Format(t.Subtotal);
         LblTax.Text = _cur.Format(t.TaxTotal);
         LblTotal.Text = _cur.Format(t.GrandTotal);
-        // Paid is pre-filled with the grand total only while empty, so an amount the user typed is
-        // kept as the cart changes.
-        if (string.IsNullOrWhiteSpace(TxtPaid.Text)) TxtPaid.Text = t.GrandTotal.ToString();
+        // Paid follows the grand total until the user types over it, so an amount the user typed
+        // is kept as the cart changes.
+        if (string.IsNullOrWhiteSpace(TxtPaid.Text) || TxtPaid.Text == _lastAutoPaid)
+            TxtPaid.Text = _lastAutoPaid = t.GrandTotal.ToString();
     }
 
     private void BtnPost_Click(object sender, RoutedEventArgs e)
@@ -99,8 +101,10 @@ public partial class PurchaseEntryView : UserControl
         decimal.TryParse(TxtPaid.Text, out var paid);
         // On account always records nothing paid, whatever the Paid box shows.
         if (method == PaymentMethod.Credit) paid = 0m;
-        // Credit needs a supplier account to carry the balance.
-        if (supplier == null && method == PaymentMethod.Credit) { Fail("Credit purchase needs a named supplier."); return; }
+        // Credit, or any part left unpaid, needs a supplier account to carry the balance.
+        var total = _purchase.Preview(_cart, _s.PricesIncludeTax, _s.CurrencyDecimals).GrandTotal;
+        if (supplier == null && (method == PaymentMethod.Credit || paid < total))
+        { Fail("Credit purchase needs a named supplier; a cash supplier is paid in full."); return; }
         try
         {
             var doc = _purchase.PostEntry(supplier, _cart, paid, method, _s.PricesIncludeTax,

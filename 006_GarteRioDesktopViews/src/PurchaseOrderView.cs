@@ -127,11 +127,15 @@ public partial class PurchaseOrderView : UserControl
             var supplier = order.SupplierId.HasValue
                 ? _suppliers.All(false).FirstOrDefault(s => s.Id == order.SupplierId) : null;
             // Nothing is paid on conversion: paid is zero and the method is on account, leaving
-            // the full total owed to the supplier.
-            var doc = _purchase.ConvertOrderToEntry(order, supplier, 0m, PaymentMethod.Credit, _s.CurrencyDecimals);
+            // the full total owed to the supplier. A cash-supplier order has no account to carry
+            // it, so, as on Purchase Entry, it is paid in full in cash.
+            var doc = supplier is null
+                ? _purchase.ConvertOrderToEntry(order, null, order.GrandTotal, PaymentMethod.Cash, _s.CurrencyDecimals)
+                : _purchase.ConvertOrderToEntry(order, supplier, 0m, PaymentMethod.Credit, _s.CurrencyDecimals);
             LoadOrders();
             Status.Foreground = System.Windows.Media.Brushes.Green;
-            Status.Text = $"✓ Converted to entry {doc.Number}. Stock received; balance on supplier account.";
+            Status.Text = $"✓ Converted to entry {doc.Number}. Stock received; " +
+                (supplier is null ? "paid in cash." : "balance on supplier account.");
         }
         catch (Exception ex) { Fail(ex.Message); }
     }

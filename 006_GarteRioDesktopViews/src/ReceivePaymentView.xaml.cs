@@ -52,9 +52,14 @@ namespace GarteRio.Desktop.Views
                 // this payment made.
                 var pay = _payments.Receive(c, amount, method, note: TxtNote.Text.Trim());
                 var after = _customers.Balance(c.Id);
-                // Printing runs inside the try, so a print failure reports an error even though
-                // the payment has already been posted.
-                Printing.DocumentPrinter.PrintPaymentReceipt(pay, c.Name, before, after, _s);
+                // The payment is already posted, so a print failure is only reported: the receipt
+                // is still kept for sharing and the form is still cleared below.
+                try { Printing.DocumentPrinter.PrintPaymentReceipt(pay, c.Name, before, after, _s); }
+                catch (Exception pe)
+                {
+                    MessageBox.Show($"Print failed: {pe.Message}\n\nThe payment is saved — use 'Share receipt' to send it.",
+                        "Print", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
 
                 // Remember it so the user can send it as an image on WhatsApp.
                 _lastPayment = pay;

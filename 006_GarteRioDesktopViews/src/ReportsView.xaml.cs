@@ -25,6 +25,8 @@ public partial class ReportsView : UserControl
     /// </summary>
     private IEnumerable _currentRows = Array.Empty<object>();
     private string _currentTitle = "";
+    /// <summary>The range the current rows were run for; Print labels them with it.</summary>
+    private string _currentRange = "";
 
     public ReportsView()
     {
@@ -364,10 +366,12 @@ public partial class ReportsView : UserControl
         }
 
         Grid.ItemsSource = _currentRows;
-        // Dated reports show the picked range. Party reports show "as of" the To date, because the
-        // ageing reports take only that date. All other reports show as a snapshot, with no date.
+        // Dated reports show the picked range. The ageing reports show "as of" the To date, because
+        // they take only that date. All other reports, the outstanding balances included, show as
+        // a snapshot, with no date.
         var dateNote = report.Dated ? $"{from:dd-MMM-yyyy} to {to:dd-MMM-yyyy}"
-                     : report.Section == "Party" ? $"as of {to:dd-MMM-yyyy}" : "current snapshot";
+                     : report.Section == "Party" && report.Key != "all_parties" ? $"as of {to:dd-MMM-yyyy}" : "current snapshot";
+        _currentRange = $"{from:dd-MMM-yyyy} – {to:dd-MMM-yyyy}";
         Summary.Text = $"{report.Title} ({dateNote})   |   {summary}";
     }
 
@@ -393,11 +397,7 @@ public partial class ReportsView : UserControl
 
     private void BtnPrint_Click(object sender, RoutedEventArgs e)
     {
-        // A cleared picker falls back to today on both ends for the printed range.
-        var from = DpFrom.SelectedDate ?? DateTime.Today;
-        var to = DpTo.SelectedDate ?? DateTime.Today;
-        // The rows printed are the ones from the last Run, so changing dates without running
-        // prints the old results under the new range.
-        ReportPrinter.Print(_s.CompanyName, _currentTitle, $"{from:dd-MMM-yyyy} – {to:dd-MMM-yyyy}", _currentRows);
+        // The rows printed are the ones from the last Run, and so is the range printed over them.
+        ReportPrinter.Print(_s.CompanyName, _currentTitle, _currentRange, _currentRows);
     }
 }

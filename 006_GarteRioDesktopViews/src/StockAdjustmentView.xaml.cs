@@ -59,8 +59,13 @@ namespace GarteRio.Desktop.Views
 
             // With nothing chosen or no Tag, the adjustment falls back to receiving stock (IN).
             string type = (CmbType.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "IN";
-            // An empty or unparsable cost leaves cost at 0 and still goes through.
-            decimal.TryParse(TxtCost.Text, out var cost);
+            // An empty cost leaves cost at 0 and still goes through; one that does not parse is refused.
+            decimal cost = 0;
+            if (!string.IsNullOrWhiteSpace(TxtCost.Text) && !decimal.TryParse(TxtCost.Text, out cost))
+            {
+                Fail("Enter a valid cost.");
+                return;
+            }
             var reason = string.IsNullOrWhiteSpace(TxtReason.Text) ? "Manual adjustment" : TxtReason.Text.Trim();
 
             try

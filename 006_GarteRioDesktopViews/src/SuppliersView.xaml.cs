@@ -55,6 +55,7 @@ namespace GarteRio.Desktop.Views
 
             FName.Text = FNameAr.Text = FPhone.Text = FEmail.Text = FTrn.Text = FAddress.Text = "";
             FOpening.Text = "0";
+            FOpening.IsEnabled = true;
             LblBalance.Text = "Payable: —";
             Status.Text = "";
         }
@@ -70,8 +71,10 @@ namespace GarteRio.Desktop.Views
             FEmail.Text = s.Email ?? "";
             FTrn.Text = s.TaxRegistrationNumber ?? "";
             FAddress.Text = s.Address ?? "";
-            // OpeningBalance is shown here but the edit path of Save never writes it back.
+            // OpeningBalance is shown here but locked: it was posted to the ledger when the supplier
+            // was added, and the edit path of Save never writes it back.
             FOpening.Text = s.OpeningBalance.ToString();
+            FOpening.IsEnabled = false;
             // The payable figure comes from the service for this supplier, not from the opening
             // balance alone.
             LblBalance.Text = "Payable: " + _cur.Format(_svc.Balance(s.Id));

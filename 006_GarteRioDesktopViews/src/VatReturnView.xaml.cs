@@ -43,6 +43,8 @@ public partial class VatReturnView : UserControl
         public string AmountText { get; set; } = "";
     }
     private List<TaxLine> _lines = new();
+    /// <summary>The period the lines were computed for, so a print labels them rightly.</summary>
+    private string _period = "";
 
     private void Run()
     {
@@ -50,6 +52,7 @@ public partial class VatReturnView : UserControl
         var from = DpFrom.SelectedDate ?? DateTime.Today.AddMonths(-3);
         var to = DpTo.SelectedDate ?? DateTime.Today;
         var r = _tax.VatReturn(from, to);
+        _period = $"{from:dd-MMM-yyyy} – {to:dd-MMM-yyyy}";
 
         _lines = new()
         {
@@ -81,12 +84,9 @@ public partial class VatReturnView : UserControl
 
     private void BtnPrint_Click(object sender, RoutedEventArgs e)
     {
-        var from = DpFrom.SelectedDate ?? DateTime.Today;
-        var to   = DpTo.SelectedDate ?? DateTime.Today;
         // The print gets Box, Description and the raw Amount. It does not get AmountText.
         var rows = _lines.Select(l => new { Box = l.Box, l.Description, l.Amount }).Cast<object>().ToList();
-        Printing.ReportPrinter.Print(_s.CompanyName, _label + " Return",
-            $"{from:dd-MMM-yyyy} – {to:dd-MMM-yyyy}", rows);
+        Printing.ReportPrinter.Print(_s.CompanyName, _label + " Return", _period, rows);
     }
 
     private string Format(decimal v) => _cur.Format(v);

@@ -87,9 +87,10 @@ public static class DocumentPrinter
     public static void SaveAsPdf(SalesInvoice inv, CompanySettings s)
     {
         var doc = Build(inv, s, receipt: false);
-        var server = new LocalPrintServer();
+        using var server = new LocalPrintServer();
+        using var queues = server.GetPrintQueues();
         PrintQueue? pdf = null;
-        foreach (var q in server.GetPrintQueues())
+        foreach (var q in queues)
             if (q.Name.Contains("PDF", StringComparison.OrdinalIgnoreCase)) { pdf = q; break; }
         if (pdf is null)
             throw new InvalidOperationException("No PDF printer found. Enable \"Microsoft Print to PDF\" in Windows Features, or use Print and pick a PDF printer there.");
@@ -123,9 +124,10 @@ public static class DocumentPrinter
     {
         var doc = BuildStatement(c, st, from, to, s);
 
-        var server = new System.Printing.LocalPrintServer();
+        using var server = new System.Printing.LocalPrintServer();
+        using var queues = server.GetPrintQueues();
         System.Printing.PrintQueue? pdf = null;
-        foreach (var q in server.GetPrintQueues())
+        foreach (var q in queues)
             if (q.Name.Contains("PDF", StringComparison.OrdinalIgnoreCase)) { pdf = q; break; }
         if (pdf is null)
             throw new InvalidOperationException("No PDF printer found. Enable \"Microsoft Print to PDF\" in Windows Features.");
@@ -505,9 +507,11 @@ public static class DocumentPrinter
 
         var right = new TableCell();
         right.Blocks.Add(SumLine("Sub Total:", inv.Subtotal, cur));
-        // The VAT percentage shown is the company-wide s.TaxRate, not the per-line rates printed
-        // in the table.
-        right.Blocks.Add(SumLine($"VAT ({s.TaxRate:0.#}%):", inv.TaxTotal, cur));
+        // The VAT percentage shown is the lines' one rate, or the company-wide s.TaxRate on an
+        // amount-only bill; lines at several rates show none beside the total.
+        var rates = inv.Lines.Select(l => l.TaxRate).Distinct().ToList();
+        var rate = rates.Count == 0 ? $" ({s.TaxRate:0.#}%)" : rates.Count == 1 ? $" ({rates[0]:0.#}%)" : "";
+        right.Blocks.Add(SumLine($"VAT{rate}:", inv.TaxTotal, cur));
         if (inv.BillDiscount > 0)
         {
             // This reconstructs the pre-discount figure from the stored total. For example,
@@ -577,8 +581,8 @@ public static class DocumentPrinter
             doc.Blocks.Add(Center($"{CountryProfile.Get(s.Country).TaxIdLabel}: {s.TaxRegistrationNumber}"));
         doc.Blocks.Add(Center(Loc.BiCountry("doc.tax_invoice"), bold: true, size: 12));
 
-        // The invoice date is formatted as stored, without the ToLocalTime used on the A4 layout.
-        doc.Blocks.Add(Line($"No: {inv.Number}    Date: {inv.InvoiceDate:dd-MMM-yyyy HH:mm}"));
+        // The invoice date goes through ToLocalTime, as on the A4 layout.
+        doc.Blocks.Add(Line($"No: {inv.Number}    Date: {inv.InvoiceDate.ToLocalTime():dd-MMM-yyyy HH:mm}"));
         doc.Blocks.Add(Line($"Customer: {inv.CustomerName}"));
 
         // Item table.

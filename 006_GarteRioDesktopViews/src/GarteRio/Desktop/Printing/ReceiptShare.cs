@@ -35,9 +35,11 @@ public static class ReceiptShare
         // null or empty phone gives a link with no number.
         string digits = new string((phone ?? "").Where(char.IsDigit).ToArray());
         string url = "https://wa.me/" + digits + "?text=" + Uri.EscapeDataString(caption);
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { /* no browser */ }
+        bool opened = false;
+        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); opened = true; } catch { /* no browser */ }
 
-        string who = digits.Length > 0 ? "WhatsApp opened" : "WhatsApp opened — no phone saved, pick the contact";
+        string who = !opened ? "WhatsApp could not be opened"
+                   : digits.Length > 0 ? "WhatsApp opened" : "WhatsApp opened — no phone saved, pick the contact";
         if (copied)
             return who + ". Receipt image copied — press Ctrl+V in the chat to send. Saved to " + path + ".";
         return who + ". Receipt saved to " + path + " — drag it into the chat to send.";

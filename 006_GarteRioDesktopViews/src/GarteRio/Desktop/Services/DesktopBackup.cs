@@ -194,8 +194,9 @@ public static class DesktopBackup
         var info = GarteRio.Data.BackupService.Restore(backupPath, DbPath, Candidates(typedCode), SafetyCopyPath);
 
         // A code that works is worth remembering — otherwise the next restore fails for no
-        // visible reason.
-        if (!string.IsNullOrWhiteSpace(typedCode))
+        // visible reason. The typed code is kept only when the file was sealed with it, not when
+        // the remembered code or the fallback opened it.
+        if (!string.IsNullOrWhiteSpace(typedCode) && info.KeyHint == RecoveryCode.HintFor(typedCode))
             RecoveryCode.Set(DataDir, typedCode);
         return info;
     }
