@@ -139,6 +139,7 @@ namespace GarteRio.Data
             b.Entity<PurchaseReturnLine>().HasQueryFilter(e => !e.IsDeleted);
             b.Entity<PaymentOut>().HasQueryFilter(e => !e.IsDeleted);
             b.Entity<Cheque>().HasQueryFilter(e => !e.IsDeleted);
+            b.Entity<Expense>().HasQueryFilter(e => !e.IsDeleted);
         }
     }
 }

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using GarteRio.Core;
 using GarteRio.Data;
 
@@ -33,7 +34,8 @@ public class ExpenseService
     public void Delete(Guid id)
     {
         var e = _ctx.Expenses.FirstOrDefault(x => x.Id == id);
-        if (e != null) { _ctx.Expenses.Remove(e); _ctx.SaveChanges(); }
+        // Soft delete, so the next sync carries the delete to the other devices.
+        if (e != null) { e.IsDeleted = true; e.Touch(_deviceId); _ctx.SaveChanges(); }
     }
 
     /// <summary>
@@ -55,11 +57,11 @@ public class ExpenseService
 
     private string NextNumber()
     {
-        // Numbers come from the row count plus one, e.g. 41 expenses give EXP-00042; a number still
-        // in use after a delete is skipped.
+        // Numbers come from the row count plus one, e.g. 41 expenses give EXP-00042; a number
+        // already taken, a deleted expense's included, is skipped.
         var n = _ctx.Expenses.Count() + 1;
         var number = $"EXP-{n:D5}";
-        while (_ctx.Expenses.Any(e => e.Number == number)) number = $"EXP-{++n:D5}";
+        while (_ctx.Expenses.IgnoreQueryFilters().Any(e => e.Number == number)) number = $"EXP-{++n:D5}";
         return number;
     }
 }

@@ -52,5 +52,13 @@ public class SyncTests
         await Device(b, "B").SyncAsync();
         await Device(a, "A").SyncAsync();
         using (var readA = a.Open()) Assert.Equal(12m, new StockService(readA).GetStockValue(q.Id));
+
+        var rent = new ExpenseService(a.Ctx, "A").Add(new Expense { Category = "Rent", Amount = 100m });
+        await Device(a, "A").SyncAsync();
+        await Device(b, "B").SyncAsync();
+        new ExpenseService(a.Ctx, "A").Delete(rent.Id);
+        await Device(a, "A").SyncAsync();
+        await Device(b, "B").SyncAsync();
+        Assert.Empty(new ExpenseService(b.Ctx).Recent());
     }
 }
