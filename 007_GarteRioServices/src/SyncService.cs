@@ -30,20 +30,20 @@ public class SyncService
             new SyncSet<Supplier>(ctx, ctx.Suppliers),
             new SyncSet<SalesInvoice>(ctx, ctx.SalesInvoices),
             new SyncSet<SalesLine>(ctx, ctx.SalesLines),
-            new SyncSet<Core.SalesDocument>(ctx, ctx.SalesDocuments),
-            new SyncSet<Core.SalesDocLine>(ctx, ctx.SalesDocLines),
-            new SyncSet<Core.SalesReturn>(ctx, ctx.SalesReturns),
-            new SyncSet<Core.SalesReturnLine>(ctx, ctx.SalesReturnLines),
-            new SyncSet<Core.PurchaseDocument>(ctx, ctx.PurchaseDocuments),
-            new SyncSet<Core.PurchaseLine>(ctx, ctx.PurchaseLines),
-            new SyncSet<Core.PurchaseReturn>(ctx, ctx.PurchaseReturns),
-            new SyncSet<Core.PurchaseReturnLine>(ctx, ctx.PurchaseReturnLines),
+            new SyncSet<SalesDocument>(ctx, ctx.SalesDocuments),
+            new SyncSet<SalesDocLine>(ctx, ctx.SalesDocLines),
+            new SyncSet<SalesReturn>(ctx, ctx.SalesReturns),
+            new SyncSet<SalesReturnLine>(ctx, ctx.SalesReturnLines),
+            new SyncSet<PurchaseDocument>(ctx, ctx.PurchaseDocuments),
+            new SyncSet<PurchaseLine>(ctx, ctx.PurchaseLines),
+            new SyncSet<PurchaseReturn>(ctx, ctx.PurchaseReturns),
+            new SyncSet<PurchaseReturnLine>(ctx, ctx.PurchaseReturnLines),
             new SyncSet<StockMovement>(ctx, ctx.StockMovements),
             new SyncSet<CostLayer>(ctx, ctx.CostLayers),
             new SyncSet<Payment>(ctx, ctx.Payments),
             new SyncSet<PaymentOut>(ctx, ctx.PaymentsOut),
-            new SyncSet<Core.CustomerLedgerEntry>(ctx, ctx.CustomerLedger),
-            new SyncSet<Core.SupplierLedgerEntry>(ctx, ctx.SupplierLedger),
+            new SyncSet<CustomerLedgerEntry>(ctx, ctx.CustomerLedger),
+            new SyncSet<SupplierLedgerEntry>(ctx, ctx.SupplierLedger),
             new SyncSet<Cheque>(ctx, ctx.Cheques),
             new SyncSet<Expense>(ctx, ctx.Expenses),
         };
@@ -101,6 +101,15 @@ public class SyncService
         return long.TryParse(File.ReadAllText(_cursorPath).Trim(), out var v) ? v : 0;
     }
     private void WriteCursor(long v) => File.WriteAllText(_cursorPath, v.ToString());
+}
+
+// --------- SYNC set interface ---------
+interface ISyncSet
+{
+    string EntityType { get; }
+    IEnumerable<SyncRecordDto> Pending(string deviceId);
+    void MarkSynced();
+    void Apply(SyncRecordDto dto);
 }
 
 /// <summary>Type-erased per-entity sync operations.</summary>

@@ -1,6 +1,5 @@
 namespace GarteRio.Services;
-using GarteRio.Core; using GarteRio.Data; using GarteRio.Sync;
-using DocType = GarteRio.Core.DocumentType; using MovType = GarteRio.Core.StockMovementType;
+using GarteRio.Core; using GarteRio.Data;
 
 /// <summary>
 /// Builds the VAT return and the corporate tax figures from stored records for a date range.
@@ -35,7 +34,7 @@ public class TaxService
         decimal returnOutputNet = salesReturns.Select(r => r.Subtotal).Sum();
         decimal returnOutputVat = salesReturns.Select(r => r.TaxTotal).Sum();
 
-        var pdIds = _ctx.PurchaseDocuments.Where(d => d.Type == DocType.PurchaseEntry
+        var pdIds = _ctx.PurchaseDocuments.Where(d => d.Type == DocumentType.PurchaseEntry
                                                    && d.DocumentDate >= from && d.DocumentDate < toEnd).Select(d => d.Id).ToList();
         var pdLines = _ctx.PurchaseLines.Where(l => pdIds.Contains(l.DocumentId)).ToList();
         decimal inputNet = pdLines.Where(l => l.LineTax > 0).Select(l => l.LineNet).Sum();
@@ -61,21 +60,12 @@ public class TaxService
         // Sale movements store negative quantities, so negating gives a positive cost; returned
         // stock is subtracted. Example: a sale of -3 at 10 gives 30, and a return of 1 at 10
         // leaves 20.
-        decimal goodsGrossProfit =
-            _ctx.StockMovements.Where(m => m.Type == MovType.SaleOut && m.MovementDate >= from && m.MovementDate < toEnd)
+        decimal cogs =
+            _ctx.StockMovements.Where(m => m.Type == StockMovementType.SaleOut && m.MovementDate >= from && m.MovementDate < toEnd)
                                .Select(m => -m.Quantity * m.UnitCost).ToList().Sum()
-            - _ctx.StockMovements.Where(m => m.Type == MovType.ReturnIn && m.MovementDate >= from && m.MovementDate < toEnd)
+            - _ctx.StockMovements.Where(m => m.Type == StockMovementType.ReturnIn && m.MovementDate >= from && m.MovementDate < toEnd)
                                  .Select(m => m.Quantity * m.UnitCost).ToList().Sum();
 
-        return CorporateTaxCalculator.Build(totalIncome, goodsGrossProfit, otherExpenses, threshold, ratePercent);
+        return CorporateTaxCalculator.Build(totalIncome, cogs, otherExpenses, threshold, ratePercent);
     }
-}
-
-// --------- SYNC set interface ---------
-interface ISyncSet
-{
-    string EntityType { get; }
-    IEnumerable<SyncRecordDto> Pending(string deviceId);
-    void MarkSynced();
-    void Apply(SyncRecordDto dto);
 }
