@@ -1,8 +1,4 @@
-using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
 using GarteRio.Core;
-using GarteRio.Data;
-using GarteRio.Sync;
 
 namespace GarteRio.Services;
 

@@ -230,18 +230,18 @@ public class ReportService
         var invIds = _ctx.SalesInvoices.Where(i => i.InvoiceDate >= from && i.InvoiceDate < to.AddDays(1)).Select(i => i.Id).ToList();
         // A product with no purchase price counts as zero cost, and so does a line whose product
         // id is not in the table; for that item the profit then equals the revenue.
-        var cost = _ctx.Products.ToList().ToDictionary(p => p.Id, p => p.PurchasePrice ?? 0m);
+        var purchasePrices = _ctx.Products.ToList().ToDictionary(p => p.Id, p => p.PurchasePrice ?? 0m);
         return _ctx.SalesLines.Where(l => invIds.Contains(l.InvoiceId)).ToList()
             .GroupBy(l => new { l.ProductId, l.Name })
             .Select(g =>
             {
                 var qty = g.Sum(l => l.Quantity);
                 var rev = g.Sum(l => l.UnitPrice * l.Quantity - l.Discount);
-                var cogs = cost.TryGetValue(g.Key.ProductId, out var c) ? c : 0m;
+                var unitCost = purchasePrices.TryGetValue(g.Key.ProductId, out var c) ? c : 0m;
                 // Cost is the current purchase price times the quantity sold. Example: 10 units at
                 // a price of 4 give a cost of 40, whatever the item cost when it was bought.
-                var cost2 = cogs * qty;
-                return new ItemProfitRow { Name = g.Key.Name, Quantity = qty, Revenue = rev, Cost = cost2, Profit = rev - cost2 };
+                var cost = unitCost * qty;
+                return new ItemProfitRow { Name = g.Key.Name, Quantity = qty, Revenue = rev, Cost = cost, Profit = rev - cost };
             })
             .OrderByDescending(r => r.Profit).ToList();
     }
