@@ -57,7 +57,6 @@ public static class ChequeRules
     /// <summary>True if the cheque is still pending or deposited and its due
     /// date has already passed as of <paramref name="today"/>.</summary>
     public static bool IsOverdue(DateTime dueDate, ChequeStatus status, DateTime today)
-        => status == ChequeStatus.Pending || status == ChequeStatus.Deposited
-            ? dueDate.Date < today.Date
-            : false;
+        => (status == ChequeStatus.Pending || status == ChequeStatus.Deposited)
+            && dueDate.Date < today.Date;
 }

@@ -9,6 +9,6 @@ public static class CustomerLedgerCalculator
         var live = entries.Where(e => !e.IsDeleted).ToList();
         // Debit minus credit: invoices raise what the customer owes, payments and credits lower
         // it.
-        return live.Select(e => e.Debit).ToList().Sum() - live.Select(e => e.Credit).ToList().Sum();
+        return live.Sum(e => e.Debit) - live.Sum(e => e.Credit);
     }
 }

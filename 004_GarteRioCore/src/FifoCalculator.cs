@@ -61,5 +61,5 @@ public static class FifoCalculator
 
     /// <summary>Sum of every step's <see cref="Consumption.Cost"/> — the total realised cost of the sale this describes. A shortfall (more requested than the layers could supply) is left for the caller to handle.</summary>
     public static decimal TotalCost(IEnumerable<Consumption> consumptions) =>
-        consumptions.Select(c => c.Cost).ToList().Sum();
+        consumptions.Sum(c => c.Cost);
 }

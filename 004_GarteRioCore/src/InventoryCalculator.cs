@@ -32,12 +32,12 @@ public static class InventoryCalculator
 {
     /// <summary>Stock on hand for one product: signed sum of that product's non-deleted movements. Negative is allowed (oversell) — it is not clamped to zero.</summary>
     public static decimal OnHand(IEnumerable<StockMovement> movementsForProduct) =>
-        movementsForProduct.Where(m => !m.IsDeleted).Select(m => m.Quantity).ToList().Sum();
+        movementsForProduct.Where(m => !m.IsDeleted).Sum(m => m.Quantity);
 
     /// <summary>Stock value for one product: sum of <c>RemainingQty * UnitCost</c> over its open (<c>RemainingQty</c> &gt; 0, not-deleted) FIFO cost layers. 0 for a product with no open layers.</summary>
     public static decimal StockValue(IEnumerable<CostLayer> layersForProduct) =>
         layersForProduct.Where(l => !l.IsDeleted && l.RemainingQty > 0m)
-            .Select(l => l.RemainingQty * l.UnitCost).ToList().Sum();
+            .Sum(l => l.RemainingQty * l.UnitCost);
 
     /// <summary>
     /// One <see cref="StockRow"/> per product (including non-stock/service
@@ -74,5 +74,5 @@ public static class InventoryCalculator
 
     /// <returns>Sum of every row's <see cref="StockRow.StockValue"/>.</returns>
     public static decimal TotalStockValue(IEnumerable<StockRow> rows) =>
-        rows.Select(r => r.StockValue).ToList().Sum();
+        rows.Sum(r => r.StockValue);
 }

@@ -36,9 +36,9 @@ public static class InvoiceCalculator
     public static InvoiceTotals Totals(IEnumerable<LineResult> lines)
     {
         var list     = lines.ToList();
-        var subtotal = list.Select(l => l.Net).ToList().Sum();
-        var tax      = list.Select(l => l.Tax).ToList().Sum();
-        var grand    = list.Select(l => l.Total).ToList().Sum();
+        var subtotal = list.Sum(l => l.Net);
+        var tax      = list.Sum(l => l.Tax);
+        var grand    = list.Sum(l => l.Total);
         return new InvoiceTotals(subtotal, tax, grand);
     }
 

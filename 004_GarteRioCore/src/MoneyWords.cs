@@ -14,7 +14,7 @@ public static class MoneyWords
         var decimals = CountryProfile.All.FirstOrDefault(p => p.Currency.CurrencyCode == currencyCode)?.Currency.Decimals ?? 2;
         var frac   = (int)decimal.Round((amount - whole) * (decimal)Math.Pow(10, decimals));
 
-        var result = $"{(major)} {Words(whole)}";
+        var result = $"{major} {Words(whole)}";
         // A zero fraction drops the minor part entirely, e.g. 500.00 reads "UAE Dirhams Five
         // Hundred only".
         if (frac > 0) result += $" and {minor} {Words(frac)}";

@@ -8,6 +8,6 @@ public static class SupplierLedgerCalculator
         var live = entries.Where(e => !e.IsDeleted).ToList();
         // Credit minus debit, the mirror of the customer ledger, so purchases raise the amount
         // owed.
-        return live.Select(e => e.Credit).ToList().Sum() - live.Select(e => e.Debit).ToList().Sum();
+        return live.Sum(e => e.Credit) - live.Sum(e => e.Debit);
     }
 }
