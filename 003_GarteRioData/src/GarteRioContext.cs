@@ -29,20 +29,20 @@ namespace GarteRio.Data
         public DbSet<CostLayer> CostLayers => Set<CostLayer>();
         public DbSet<License> Licenses => Set<License>();
 
-        // Phase 1 — Sales
+        // Sales
         public DbSet<Customer> Customers => Set<Customer>();
         public DbSet<SalesInvoice> SalesInvoices => Set<SalesInvoice>();
         public DbSet<SalesLine> SalesLines => Set<SalesLine>();
         public DbSet<Payment> Payments => Set<Payment>();
         public DbSet<CustomerLedgerEntry> CustomerLedger => Set<CustomerLedgerEntry>();
 
-        // Phase 2 — Quotations / Orders / Returns
+        // Quotations / Orders / Returns
         public DbSet<SalesDocument> SalesDocuments => Set<SalesDocument>();
         public DbSet<SalesDocLine> SalesDocLines => Set<SalesDocLine>();
         public DbSet<SalesReturn> SalesReturns => Set<SalesReturn>();
         public DbSet<SalesReturnLine> SalesReturnLines => Set<SalesReturnLine>();
 
-        // Phase 3 — Suppliers / Purchases / Custody
+        // Suppliers / Purchases / Custody
         public DbSet<Supplier> Suppliers => Set<Supplier>();
         public DbSet<SupplierLedgerEntry> SupplierLedger => Set<SupplierLedgerEntry>();
         public DbSet<PurchaseDocument> PurchaseDocuments => Set<PurchaseDocument>();
@@ -105,7 +105,7 @@ namespace GarteRio.Data
             b.Entity<Payment>().HasQueryFilter(e => !e.IsDeleted);
             b.Entity<CustomerLedgerEntry>().HasQueryFilter(e => !e.IsDeleted);
 
-            // Phase 2
+            // Quotations / Orders / Returns
             b.Entity<SalesDocument>().HasMany(d => d.Lines)
                 .WithOne().HasForeignKey(l => l.DocumentId);
             b.Entity<SalesReturn>().HasMany(r => r.Lines)
@@ -118,7 +118,7 @@ namespace GarteRio.Data
             b.Entity<SalesReturn>().HasQueryFilter(e => !e.IsDeleted);
             b.Entity<SalesReturnLine>().HasQueryFilter(e => !e.IsDeleted);
 
-            // Phase 3
+            // Suppliers / Purchases / Custody
             b.Entity<PurchaseDocument>().HasMany(d => d.Lines)
                 .WithOne().HasForeignKey(l => l.DocumentId);
             b.Entity<PurchaseReturn>().HasMany(r => r.Lines)
