@@ -106,7 +106,7 @@ public static class Loc
     }
 
     /// <summary>Bi-lingual string: in English, shows English + Arabic for printed docs.</summary>
-    public static string BiCountry(string key)
+    public static string Bilingual(string key)
     {
         var local = T(key);
         // Only English gets the Arabic suffix; when Arabic or another language is current the

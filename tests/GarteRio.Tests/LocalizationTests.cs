@@ -15,14 +15,14 @@ public class LocalizationTests
         try
         {
             Loc.SetLanguage(Language.En);
-            Assert.Equal("TAX INVOICE / فاتورة ضريبية", Loc.BiCountry("doc.tax_invoice"));
+            Assert.Equal("TAX INVOICE / فاتورة ضريبية", Loc.Bilingual("doc.tax_invoice"));
             Assert.False(Loc.IsRtl);
 
             Loc.SetLanguage(Language.Ur);
             Loc.SetLanguage(Language.Ur);
             Assert.Equal(1, changes);
             Assert.Equal("ترتیبات", Loc.T("menu.settings"));
-            Assert.Equal("ٹیکس انوائس", Loc.BiCountry("doc.tax_invoice"));
+            Assert.Equal("ٹیکس انوائس", Loc.Bilingual("doc.tax_invoice"));
             Assert.Equal("menu.unknown", Loc.T("menu.unknown"));
             Assert.Equal("RightToLeft", Loc.FlowDirection);
 

@@ -579,7 +579,7 @@ public static class DocumentPrinter
         if (!string.IsNullOrWhiteSpace(s.AddressLine)) doc.Blocks.Add(Center(s.AddressLine));
         if (!string.IsNullOrWhiteSpace(s.TaxRegistrationNumber))
             doc.Blocks.Add(Center($"{CountryProfile.Get(s.Country).TaxIdLabel}: {s.TaxRegistrationNumber}"));
-        doc.Blocks.Add(Center(Loc.BiCountry("doc.tax_invoice"), bold: true, size: 12));
+        doc.Blocks.Add(Center(Loc.Bilingual("doc.tax_invoice"), bold: true, size: 12));
 
         // The invoice date goes through ToLocalTime, as on the A4 layout.
         doc.Blocks.Add(Line($"No: {inv.Number}    Date: {inv.InvoiceDate.ToLocalTime():dd-MMM-yyyy HH:mm}"));
