@@ -44,7 +44,7 @@ public partial class AddProductQuickWindow : Window
             Sku = "P" + now.ToString("yyMMddHHmmss"),
             Unit = string.IsNullOrWhiteSpace(TxtUnit.Text) ? "PCS" : TxtUnit.Text.Trim().ToUpperInvariant(),
             SalePrice = sale,
-            PurchasePrice = cost > 0 ? cost : (decimal?)null,
+            PurchasePrice = cost > 0 ? cost : null,
             Barcode = string.IsNullOrWhiteSpace(TxtBarcode.Text) ? null : TxtBarcode.Text.Trim(),
             TaxRate = App.Settings.TaxRate,
             TrackStock = true,

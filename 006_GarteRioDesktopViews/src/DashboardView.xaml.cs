@@ -137,8 +137,8 @@ public partial class DashboardView : UserControl
             // A balance at or below zero counts as paid, so overpaid invoices show PAID too.
             bool paid = i.GrandTotal - i.AmountPaid <= 0;
             // Checks run in order PAID, OVERDUE, PART PAID, UNPAID. An overdue invoice with a part
-            // payment shows as OVERDUE. Keep line 125 in the same order so the colour matches the
-            // label.
+            // payment shows as OVERDUE. Keep the colour line below in the same order, so each label
+            // keeps its colour.
             string status = paid ? "PAID" : i.IsOverdue ? $"OVERDUE {i.DaysOverdue}d" : i.AmountPaid > 0 ? "PART PAID" : "UNPAID";
             string color = paid ? "#2E7D32" : i.IsOverdue ? "#C0392B" : i.AmountPaid > 0 ? "#B26A00" : "#5B5470";
             var grid = new Grid { Margin = new Thickness(0, 3, 0, 3) };

@@ -168,20 +168,15 @@ public partial class MainWindow : Window
                 sub = new StackPanel { Visibility = Visibility.Collapsed };
                 foreach (var p in section.Pages)
                 {
-                    var make = p.Make;                       // stable capture for the lambda
                     var row = MakeRow(p.Title, 34, 13, bold: false);
-                    row.Tag = make;
-                    row.MouseLeftButtonUp += (_, __) => SelectSub(row, make);
+                    row.Tag = p.Make;
+                    row.MouseLeftButtonUp += (_, __) => SelectSub(row, p.Make);
                     sub.Children.Add(row);
                 }
             }
 
-            // Per-iteration copies for the click handler. The null-forgiving sub! relies on a
-            // rule: a section with no Pages must have a Direct view, or a click would pass a null
-            // panel.
-            var capturedSub = sub;
-            var capturedChevron = chevron;
-            var capturedHeader = header;
+            // The null-forgiving sub! relies on a rule: a section with no Pages must have a
+            // Direct view, or a click would pass a null panel.
             header.MouseLeftButtonUp += (_, __) =>
             {
                 if (section.Direct != null)
@@ -191,7 +186,7 @@ public partial class MainWindow : Window
                     // building the view a second time.
                     SelectSub(header, null);
                 }
-                else ToggleSection(capturedHeader, capturedSub!, capturedChevron);
+                else ToggleSection(header, sub!, chevron);
             };
 
             NavPanel.Children.Add(header);

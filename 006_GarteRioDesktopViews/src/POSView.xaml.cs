@@ -168,8 +168,8 @@ public partial class POSView : UserControl
             var code = TxtSearch.Text.Trim();
             // Enter tries an exact barcode, then an exact SKU, and only then the first suggestion,
             // so a scanner always adds the scanned item.
-            var byBarcode = _products.FindByBarcode(code) ?? _products.FindBySku(code);
-            if (byBarcode != null) CommitPick(byBarcode);
+            var exact = _products.FindByBarcode(code) ?? _products.FindBySku(code);
+            if (exact != null) CommitPick(exact);
             else if (SuggestList.Items.Count > 0) CommitPick(((SuggestRow)SuggestList.Items[0]).Product);
             return;
         }
@@ -372,13 +372,13 @@ public partial class POSView : UserControl
             Fail("Add an item, or enter an amount to bill.");
             return;
         }
-        var method = (CmbMethod.SelectedIndex switch
+        var method = CmbMethod.SelectedIndex switch
         {
             0 => PaymentMethod.Cash,
             1 => PaymentMethod.BankTransfer,
             2 => PaymentMethod.Cheque,
             _ => PaymentMethod.Credit,
-        });
+        };
         var customer = (CmbCustomer.SelectedItem as ComboBoxItem)?.Tag as GarteRio.Core.Customer;
         decimal.TryParse(TxtPaid.Text, out var paid);
         // Whatever was typed in Paid is ignored for a credit sale or the "On credit" method; the
@@ -394,9 +394,9 @@ public partial class POSView : UserControl
         }
 
         // The terms index is clamped at 0 because SelectedIndex is -1 when nothing is chosen.
-        var termDays = Math.Max(0, CmbTerms.SelectedIndex);
+        var termIndex = Math.Max(0, CmbTerms.SelectedIndex);
         // A cash sale always posts with zero term days, whatever the terms box shows.
-        var finalDays = Credit ? SalesService.TermOptions[termDays].Days : 0;
+        var finalDays = Credit ? SalesService.TermOptions[termIndex].Days : 0;
         var date = DateInvoice.SelectedDate ?? DateTime.Today;
 
         try

@@ -161,7 +161,7 @@ public partial class ProductsView : UserControl
             p.SalePrice = ParseDec(FSale.Text);
             // A blank cost is stored as null, unlike the other numeric fields, so "no purchase
             // price" stays distinct from a price of 0.
-            p.PurchasePrice = string.IsNullOrWhiteSpace(FCost.Text) ? (decimal?)null : ParseDec(FCost.Text);
+            p.PurchasePrice = string.IsNullOrWhiteSpace(FCost.Text) ? null : ParseDec(FCost.Text);
             p.TaxRate = ParseDec(FTax.Text);
             p.ReorderLevel = ParseDec(FReorder.Text);
             p.HsnSacCode = string.IsNullOrWhiteSpace(FHsn.Text) ? null : FHsn.Text.Trim();

@@ -45,7 +45,7 @@ namespace GarteRio.Desktop.Views
             var t = TxtSearch.Text.Trim().ToLowerInvariant();
             var all = _products.All();
             ProductGrid.ItemsSource = string.IsNullOrEmpty(t) ? all
-                : all.Where(p => p.Name.ToLowerInvariant().Contains(t) || p.Sku.ToLowerInvariant().Contains(t)).ToList<Product>();
+                : all.Where(p => p.Name.ToLowerInvariant().Contains(t) || p.Sku.ToLowerInvariant().Contains(t)).ToList();
         }
 
         private void ProductGrid_DoubleClick(object sender, MouseButtonEventArgs e)

@@ -131,7 +131,7 @@ public partial class SalesDocumentView : UserControl
         {
             var btn = new Button
             {
-                Content = "→ " + Label2(target),
+                Content = "→ " + TargetLabel(target),
                 Height = 26,
                 Margin = new Thickness(4, 0, 0, 0),
                 Padding = new Thickness(8, 0, 8, 0),
@@ -146,7 +146,7 @@ public partial class SalesDocumentView : UserControl
     /// <summary>
     /// Label has no Invoice case; this adds one for the convert buttons and messages.
     /// </summary>
-    private static string Label2(DocumentType t) => t == DocumentType.SalesInvoice ? "Invoice" : Label(t);
+    private static string TargetLabel(DocumentType t) => t == DocumentType.SalesInvoice ? "Invoice" : Label(t);
 
     private void DoConvert(SalesDocument doc, DocumentType target)
     {
@@ -172,7 +172,7 @@ public partial class SalesDocumentView : UserControl
             }
             else if (result is SalesDocument d)
             {
-                Status.Text = $"✓ Converted to {Label2(target)} {d.Number}";
+                Status.Text = $"✓ Converted to {TargetLabel(target)} {d.Number}";
             }
             Status.Foreground = Brushes.Green;
         }

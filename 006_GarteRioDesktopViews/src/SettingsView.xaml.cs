@@ -31,7 +31,7 @@ public partial class SettingsView : UserControl
         TxtBank.Text    = _s.BankDetails ?? "";
         TxtFooter.Text  = _s.InvoiceFooter;
         // Set only after Bind selects the saved country. That selection raises SelectionChanged,
-        // and the guard at line 74 then skips ApplyCountry, which would otherwise overwrite the
+        // and the guard in CmbCountry_SelectionChanged then skips ApplyCountry, which would otherwise overwrite the
         // saved tax rate and currency with country defaults while the view is still loading.
         _ready = true;
         LblLicense.Text = App.License.Summary;
@@ -54,7 +54,7 @@ public partial class SettingsView : UserControl
     private void FillCountries()
     {
         CmbCountry.Items.Clear();
-        // Each item's Tag holds a CountryCode; lines 65 and 77 cast it back.
+        // Each item's Tag holds a CountryCode; Bind and CmbCountry_SelectionChanged cast it back.
         foreach (var c in CountryProfile.All) CmbCountry.Items.Add(new ComboBoxItem { Content = c.DisplayName, Tag = c.Code });
     }
 
@@ -76,7 +76,7 @@ public partial class SettingsView : UserControl
 
     private void CmbCountry_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Ignores selection changes raised during construction; see line 35.
+        // Ignores selection changes raised during construction; see the constructor.
         if (!_ready) return;
         if (CmbCountry.SelectedItem is ComboBoxItem it)
         {
@@ -103,7 +103,7 @@ public partial class SettingsView : UserControl
         _s.AddressLine     = Null(TxtAddress.Text);
         _s.Phone           = Null(TxtPhone.Text);
         _s.Email           = Null(TxtEmail.Text);
-        // Inverse of line 31: index 2 is stored as template 3.
+        // Inverse of the constructor's mapping: index 2 is stored as template 3.
         _s.InvoiceTemplate = CmbTemplate.SelectedIndex + 1;
         _s.LogoPath        = Null(TxtLogo.Text);
         _s.BankDetails     = Null(TxtBank.Text);

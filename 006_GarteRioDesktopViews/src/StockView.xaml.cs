@@ -36,7 +36,7 @@ namespace GarteRio.Desktop.Views
 
             var cur = CountryProfile.Get(App.Settings.Country).Currency;
             // Total value is the sum of each row's StockValue; an empty list gives 0.
-            decimal totalValue = rows.Select(r => r.StockValue).ToList().Sum();
+            decimal totalValue = rows.Sum(r => r.StockValue);
             // In low-stock mode this always equals the item count.
             int lowCount = rows.Count(r => r.IsLowStock);
             Totals.Text = $"Items: {rows.Count}    Low stock: {lowCount}    Total stock value: {cur.Format(totalValue)}";

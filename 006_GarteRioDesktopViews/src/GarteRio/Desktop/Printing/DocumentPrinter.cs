@@ -416,15 +416,15 @@ public static class DocumentPrinter
         TableCell HCell(string txt, bool right = false) =>
             Cell(txt, right, bold: true, bg: framed ? headBg : null, fg: framed ? headFg : null);
 
-        var header2 = new TableRow();
-        rg.Rows.Add(header2);
-        header2.Cells.Add(HCell("#"));
-        header2.Cells.Add(HCell("Item name"));
-        header2.Cells.Add(HCell("Qty", true));
-        header2.Cells.Add(HCell("Unit"));
-        header2.Cells.Add(HCell("Price/Unit", true));
-        header2.Cells.Add(HCell("VAT %", true));
-        header2.Cells.Add(HCell("Amount", true));
+        var itemHeader = new TableRow();
+        rg.Rows.Add(itemHeader);
+        itemHeader.Cells.Add(HCell("#"));
+        itemHeader.Cells.Add(HCell("Item name"));
+        itemHeader.Cells.Add(HCell("Qty", true));
+        itemHeader.Cells.Add(HCell("Unit"));
+        itemHeader.Cells.Add(HCell("Price/Unit", true));
+        itemHeader.Cells.Add(HCell("VAT %", true));
+        itemHeader.Cells.Add(HCell("Amount", true));
 
         // Amount-only invoices, and invoices with no lines, print one "As agreed" row. That row
         // uses the grand total as both price and amount and gets no Total row.
@@ -595,10 +595,10 @@ public static class DocumentPrinter
         // The header goes in its own row group so item rows can be added to a separate group.
         rg.Rows.Add(Row(true, "Item", "Qty", "Price", "Total"));
         t.RowGroups.Add(rg);
-        var rg2 = new TableRowGroup();
+        var itemRows = new TableRowGroup();
         foreach (var x in inv.Lines)
-            rg2.Rows.Add(Row(false, x.Name, x.Quantity.ToString("0.##"), M(x.UnitPrice), M(x.LineTotal)));
-        t.RowGroups.Add(rg2);
+            itemRows.Rows.Add(Row(false, x.Name, x.Quantity.ToString("0.##"), M(x.UnitPrice), M(x.LineTotal)));
+        t.RowGroups.Add(itemRows);
         doc.Blocks.Add(t);
 
         doc.Blocks.Add(Line($"Subtotal (excl. {tlabel}): {M(inv.Subtotal)}"));
