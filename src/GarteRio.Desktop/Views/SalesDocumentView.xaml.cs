@@ -107,7 +107,7 @@ public partial class SalesDocumentView : UserControl
     private void BtnSave_Click(object sender, RoutedEventArgs e)
     {
         if (_cart.Count == 0) { Fail("Add at least one line."); return; }
-        var customer = ((CmbCustomer.SelectedItem as ComboBoxItem)?.Tag) as Customer;
+        var customer = (CmbCustomer.SelectedItem as ComboBoxItem)?.Tag as Customer;
         try
         {
             var doc = _docs.Create(_type, customer, _cart, _s.PricesIncludeTax, _s.CurrencyDecimals);

@@ -88,7 +88,7 @@ public partial class SalesReturnView : UserControl
     private void BtnPost_Click(object sender, RoutedEventArgs e)
     {
         if (_cart.Count == 0) { Fail("Add at least one item to return."); return; }
-        var customer = ((CmbCustomer.SelectedItem as ComboBoxItem)?.Tag) as Customer;
+        var customer = (CmbCustomer.SelectedItem as ComboBoxItem)?.Tag as Customer;
         try
         {
             // A blank original invoice field is sent as null; other text is trimmed first.
